@@ -233,8 +233,8 @@ public sealed class DamgaVaktiSektoru : ArayuzSektoru
             return t;
         });
         d.ListeKosul("tahsilat", app => TeknisyenKosulu(app, "tahsil_eden"));
-        d.PanoOzel(6, DvArayuz.Serit);
-        d.PanoOzel(7, DvArayuz.Kaynak);
+        d.PanoOzel(6, app => DvArayuz.Serit(app));
+        d.PanoOzel(7, app => DvArayuz.Kaynak(app));
 
         // ── Raporlar / sayfalar / belgeler ──────────────────────────────
 
@@ -262,22 +262,22 @@ public sealed class DamgaVaktiSektoru : ArayuzSektoru
             new Kosul { ["kayit_tipi"] = "alet", ["durum"] = "aktif", ["muayene_durumu"] = "yaklasan" },
             "sonraki_muayene_tarihi ASC", 1).FirstOrDefault();
         if (alet != null)
-            yield return new EkranSenaryosu("sayfa-saha-formu-alet", "s:saha-formu", new { AletId = alet.Id });
+            yield return new EkranSenaryosu("sayfa-saha-formu-alet", "s:saha-formu", new { alet = alet.Id });
 
         // Saha formu: sahada olan iş emri.
         Kayit? emri = app.Listele("is_emri", new Kosul { ["durum"] = "sahada" }, "planlanan_tarih ASC", 1).FirstOrDefault();
         if (emri != null)
-            yield return new EkranSenaryosu("sayfa-saha-formu-is-emri", "s:saha-formu", new { Tur = "is_emri", Id = emri.Id });
+            yield return new EkranSenaryosu("sayfa-saha-formu-is-emri", "s:saha-formu", new { v = "is_emri", id = emri.Id });
 
         // Başvuru masası: randevusu verilmiş dosyanın sonuç girişi.
         Kayit? basvuru = app.Listele("muayene_basvuru", new Kosul { ["durum"] = "randevu_verildi" }, "randevu_tarihi ASC", 1).FirstOrDefault();
         if (basvuru != null)
-            yield return new EkranSenaryosu("sayfa-basvuru-masasi-sonuc", "s:basvuru-masasi", new { Odak = "sonuc", Id = basvuru.Id });
+            yield return new EkranSenaryosu("sayfa-basvuru-masasi-sonuc", "s:basvuru-masasi", new { sekme = "sonuc", basvuru = basvuru.Id });
 
         // Vade radarı: gönderilmiş son teklif.
         Kayit? teklif = app.Listele("teklif", new Kosul { ["durum"] = "gonderildi" }, "tarih DESC", 1).FirstOrDefault();
         if (teklif != null)
-            yield return new EkranSenaryosu("sayfa-vade-radari-teklif", "s:vade-radari", new { Tur = "teklif", Id = teklif.Id });
+            yield return new EkranSenaryosu("sayfa-vade-radari-teklif", "s:vade-radari", new { v = "teklif", id = teklif.Id });
 
         // Vade radarı: vadesi yaklaşan ya da geçmiş aleti en çok olan müşteri.
         long oncelikli = app.Db.DegerTam(
@@ -286,7 +286,7 @@ public sealed class DamgaVaktiSektoru : ArayuzSektoru
         // DegerTam'ın eşleşme olmadığında 0 döndüğü kabul edilir. Vadesi yaklaşan ya da geçmiş
         // alet yoksa bu senaryo atlanır.
         if (oncelikli != 0)
-            yield return new EkranSenaryosu("sayfa-vade-radari-musteri", "s:vade-radari", new { Odak = "musteri", Id = oncelikli, Sayfa = 1 });
+            yield return new EkranSenaryosu("sayfa-vade-radari-musteri", "s:vade-radari", new { v = "musteri", id = oncelikli });
 
         // Mühür zimmet: tutanak ekranı; en çok mührü zimmetli görevliyle açılır.
         long tutanakGorevlisi = app.Db.DegerTam(
@@ -296,7 +296,7 @@ public sealed class DamgaVaktiSektoru : ArayuzSektoru
         // yani 25 mühür.
         yield return new EkranSenaryosu("sayfa-muhur-zimmet-tutanak", "s:muhur-zimmet", new
         {
-            Odak = "zimmet", Gorevli = tutanakGorevlisi, Seri = "NS", Ilk = "001001", Son = "001025"
+            son = "zimmet", kisi = tutanakGorevlisi, onek = "NS", bas = "001001", bit = "001025"
         });
     }
 }

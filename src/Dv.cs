@@ -1297,7 +1297,7 @@ public static class Dv
                 if (tur != null && tur.Ondalik("muayene_harci") > 0m)
                 {
                     // Fees are grouped by instrument type into one line with a count and zero VAT.
-                    var sayac = harclar.TryGetValue(tur.Id, out var mevcut) ? mevcut : (tur.Metin("ad"), 0, tur.Ondalik("muayene_harci"));
+                    var sayac = harclar.TryGetValue(tur.Id, out var mevcut) ? mevcut : (Ad: tur.Metin("ad"), Adet: 0, Tutar: tur.Ondalik("muayene_harci"));
                     sayac.Adet++;
                     harclar[tur.Id] = sayac;
                 }

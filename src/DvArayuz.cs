@@ -4,9 +4,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
-using static ALMERO.Veri.Cevir;
+using CY.Arayuz;
+using CY.Veri;
+using static CY.Veri.Cevir;
 using DV = DamgaVakti.Dv;
 
 namespace DamgaVakti;
@@ -22,7 +22,7 @@ public static class DvArayuz
 
     /// <summary>Muayene durumu rozeti (Dv.DurumRengi eşlemesiyle, anahtar-renk).</summary>
     public static UIElement MuayeneRozeti(string durum) =>
-        string.IsNullOrEmpty(durum) ? Ui.Yazi("—", muted: true, aciklama: true) : Ui.Rozet(DV.DurumAdi(durum), DV.DurumRengi(durum), true);
+        string.IsNullOrEmpty(durum) ? Ui.Yazi("—", muted: true, atlam: true) : Ui.Rozet(DV.DurumAdi(durum), DV.DurumRengi(durum), true);
 
     /// <summary>Yoğun kartlardaki birincil değer için tipografi rolü (koyu, 400 değil).</summary>
     public static TextBlock Kalin(string metin) => Ui.Yazi(metin, kalin: true, boyut: 12.8);
@@ -77,7 +77,7 @@ public static class DvArayuz
             // The id is copied into a local so the click handler carries just the number.
             long mid = k.Id;
             altRow.Children.Add(Ui.Buton("Vade radarında aç", "ikincil", "hedef",
-                () => Gezgin.Sayfa("vade-radari", new { tip = "musteri", id = mid })));
+                () => Gezgin.Sayfa("vade-radari", new { v = "musteri", id = mid })));
         }
         return Ui.Bolum("Özet", Ui.Dikey(10,
             Ui.Izgara(istatler, 2), altRow));
@@ -152,7 +152,7 @@ public static class DvArayuz
             && k.Metin("durum") is "acik" or "planlandi" or "sahada")
         {
             long iid = k.Id;
-            var buton = Ui.Buton("Saha formu", "ana", "alet", () => Gezgin.Sayfa("saha-formu", new { tip = "is_emri", id = iid }));
+            var buton = Ui.Buton("Saha formu", "ana", "alet", () => Gezgin.Sayfa("saha-formu", new { v = "is_emri", id = iid }));
             buton.HorizontalAlignment = HorizontalAlignment.Left;
             kart.Children.Add(buton);
         }
@@ -240,7 +240,7 @@ public static class DvArayuz
                 var kb = kutu;
                 kart.ToolTip = kutu.Etiket + ": vade radarında aç";
                 Ui.Tiklanabilir(kart, () => Gezgin.Sayfa("vade-radari",
-                    new { bas = kb.Bas, bit = kb.Bit, gecmis = kb.Gecmis ? 1 : 0 }), "LineStrongBrush");
+                    new { bas = kb.Bas, bit = kb.Bit, gecikmis = kb.Gecmis ? 1 : 0 }), "LineStrongBrush");
             }
             dizi.Children.Add(kart);
         }
@@ -250,7 +250,7 @@ public static class DvArayuz
 
     private static TextBlock SagYazi(string metin)
     {
-        var t = Ui.Yazi(metin, boyut: 13, aciklama: true);
+        var t = Ui.Yazi(metin, boyut: 13, atlam: true);
         t.TextAlignment = TextAlignment.Right;
         // The width is capped so a long list of critical holders wraps inside the status column.
         t.MaxWidth = 210;

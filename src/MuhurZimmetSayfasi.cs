@@ -1,9 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
-using static ALMERO.Arayuz.Ui;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
+using static CY.Arayuz.Ui;
 
 namespace DamgaVakti;
 
@@ -141,7 +141,7 @@ public static class MuhurZimmetSayfasi
         govde.Children.Add(Kart(Tablo([
             new TabloSutunu("Teknisyen", false, "1.2*"), new TabloSutunu("Zimmette", sağaYaslı: true), new TabloSutunu("Numara aralıkları", false, "2.4*"),
             new TabloSutunu("Son 30 gün kullanılan", sağaYaslı: true), new TabloSutunu("180+ gün bekleyen", sağaYaslı: true), new TabloSutunu(""),
-        ], satirlar, bos: "Saha kullanıcısı yok."), "Teknisyen zimmetleri (asgari stok: " + minZimmet.ToString(Inv) + ")"));
+        ], satirlar, emptyText: "Saha kullanıcısı yok."), "Teknisyen zimmetleri (asgari stok: " + minZimmet.ToString(Inv) + ")"));
 
         var depodakiNolar = app.Db.Kolon("SELECT `muhur_no` FROM `muhur` WHERE `durum` = 'depoda' ORDER BY `muhur_no`").Select(Cevir.Metin).ToList();
         string depodaOzet = Tr.Kisalt(Dv.AralikOzeti(depodakiNolar), 600);

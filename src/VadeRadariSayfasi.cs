@@ -83,7 +83,7 @@ public static class VadeRadariSayfasi {
             if (f.Musteri != 0) b.Parametreler["musteri"] = f.Musteri.ToString(CultureInfo.InvariantCulture);
             b.Yenile();
         });
-        var vadeYazi = Ui.Yazi("Vade", bold: true, boyut: 13);
+        var vadeYazi = Ui.Yazi("Vade", kalin: true, boyut: 13);
         var filtreSatiri = new WrapPanel();
         foreach (var oge in new UIElement[] { vadeYazi, basGirdi, bitGirdi, gecikmisKutu, turSecim, mtSecim, ilceSecim, sureButonu }) {
             if (oge is FrameworkElement ogeFe) {
@@ -154,7 +154,7 @@ public static class VadeRadariSayfasi {
                     if (sonRozet is FrameworkElement sonFe) sonFe.HorizontalAlignment = HorizontalAlignment.Left;
                     sonHucre = new StackPanel { Children = { Ui.Yazi(Tr.TarihBicim(son["gonderim_zamani"]), boyut: 13), sonRozet } };
                 } else {
-                    sonHucre = Ui.Yazi("temas yok", yaniSolgun: true, boyut: 13);
+                    sonHucre = Ui.Yazi("temas yok", muted: true, boyut: 13);
                 }
                 UIElement acikHucre;
                 if (acik != null) {
@@ -174,14 +174,14 @@ public static class VadeRadariSayfasi {
                     sonHucre,
                     acikHucre,
                     iletiRozet,
-                    wa.Length > 0 ? Ui.Buton("WhatsApp", icon: "whatsapp", stil: "basari", tikla: () => { if (VadeRadariSayfasi.WaHatirlat(app, f, midKop)) b.Yenile(); }, ipucu: "Fiyatsız vade hatırlatması; iletişim kaydı yazılır") : Ui.Yazi("tel yok", yaniSolgun: true, boyut: 13),
+                    wa.Length > 0 ? Ui.Buton("WhatsApp", icon: "whatsapp", stil: "basari", tikla: () => { if (VadeRadariSayfasi.WaHatirlat(app, f, midKop)) b.Yenile(); }, ipucu: "Fiyatsız vade hatırlatması; iletişim kaydı yazılır") : Ui.Yazi("tel yok", muted: true, boyut: 13),
                 });
             }
             var tablo = Ui.Tablo(new[] {
                 new TabloSutunu("", genislik: "34"), new TabloSutunu("Müşteri", genislik: "1.4*"), new TabloSutunu("Aletler", genislik: "2.1*"),
-                new TabloSutunu("En yakın vade"), new TabloSutunu("Beklenen ciro", sayi: true), new TabloSutunu("Son temas"),
+                new TabloSutunu("En yakın vade"), new TabloSutunu("Beklenen ciro", sağaYaslı: true), new TabloSutunu("Son temas"),
                 new TabloSutunu("Açık teklif"), new TabloSutunu("Ticari ileti"), new TabloSutunu("Hatırlat"),
-            }, satirlar, kayitlar: null, bosIleti: "Kayıt bulunamadı.");
+            }, satirlar, altSatir: null, emptyText: "Kayıt bulunamadı.");
             var topluTeklif = Ui.Buton("Seçililere toplu teklif", icon: "belge", stil: "ana", tikla: () => {
                 // Checkbox tags carry the customer id set when the row was built.
                 var secilen = secimler.Where(x => x.IsChecked == true).Select(x => (long)x.Tag!).ToList();
