@@ -23,7 +23,7 @@ public static class Ui
         ["kitap"] = "▤",
     };
 
-    private static string? Simge(string? ad) => ad is not null && Simgeler.TryGetValue(ad, out var s) ? s : null;
+    internal static string? Simge(string? ad) => ad is not null && Simgeler.TryGetValue(ad, out var s) ? s : null;
 
     // Option codes with a common meaning get a colour in SecimRozeti; others are blue.
     private static string SecimRengi(string kod) => kod switch
