@@ -64,10 +64,6 @@ public static class Tema
         Firca("OnAccentBrush", Colors.White);
         Firca("DangerBrush", Coz("#dc2626")!.Value);
         Firca("DangerLightBrush", Coz("#fee2e2")!.Value);
-        Firca("SuccessBrush", Coz("#16a34a")!.Value);
-        Firca("SuccessLightBrush", Coz("#dcfce7")!.Value);
-        Firca("WarningBrush", Coz("#d97706")!.Value);
-        Firca("WarningLightBrush", Coz("#fef3c7")!.Value);
         foreach (var (ad, (koyu, orta, acik)) in Renkler)
         {
             Firca("Renk." + ad, Coz(orta)!.Value);
