@@ -16,6 +16,14 @@ public static partial class KayitEkranlari
         public FrameworkElement Oge { get; } = oge;
         public Func<object?> Oku { get; } = oku;
         public TextBlock HataYazisi { get; } = HataSatiri();
+        /// <summary>The value the editor showed when it was built, as text (null when it could not be read then).</summary>
+        public string? Ilk { get; } = IlkDeger(oku);
+        public bool Degisti(object? deger) => Cevir.Metin(deger) != Ilk;
+        private static string? IlkDeger(Func<object?> oku)
+        {
+            try { return Cevir.Metin(oku()); }
+            catch (Hata) { return null; }
+        }
     }
 
     /// <summary>A line of the line grid: its stored id (0 for a new line), its cells and editors.</summary>
@@ -50,7 +58,7 @@ public static partial class KayitEkranlari
         }
         var govde = Ui.Dikey(16, Ui.Form(alanlar));
 
-        Func<List<Kayit>>? kalemOku = null;
+        Func<List<Kayit>?>? kalemOku = null;
         if (v.Kalem is { } kt && app.Sema.Varlik(kt.Tablo) is { } kv)
         {
             var (izgara, oku) = KalemIzgarasi(app, kv, kt.Baglanti, eski is null ? [] : app.Kalemler(tablo, eski.Id), yeni);
@@ -73,11 +81,11 @@ public static partial class KayitEkranlari
 
         void Kaydet()
         {
-            // Only the fields the user could edit are sent.
+            // Only the fields the user could edit are sent; on an edit, only those changed since the form opened.
             var veri = new Kayit();
             var hatalar = new Dictionary<string, string>();
             foreach (var d in duzenleyiciler)
-                try { veri[d.Alan.Ad] = d.Oku(); }
+                try { var deger = d.Oku(); if (yeni || d.Degisti(deger)) veri[d.Alan.Ad] = deger; }
                 catch (Hata e) { hatalar[d.Alan.Ad] = e.Message; }
             List<Kayit>? kalemler = null;
             try
@@ -122,12 +130,14 @@ public static partial class KayitEkranlari
     /// <summary>
     /// The line grid: one editor per line field (back-pointer hidden; read-only fields as text on edit, left out on new),
     /// add / remove row buttons; stored lines keep their id so Kaydet updates them. A blank new row is not saved.
+    /// On an edit, lines left unchanged read as null, so the stored lines stay.
     /// </summary>
-    private static (UIElement Oge, Func<List<Kayit>> Oku) KalemIzgarasi(Uygulama app, Varlik kv, string baglanti, List<Kayit> mevcut, bool yeni)
+    private static (UIElement Oge, Func<List<Kayit>?> Oku) KalemIzgarasi(Uygulama app, Varlik kv, string baglanti, List<Kayit> mevcut, bool yeni)
     {
         var alanlar = kv.Kolonlar.Where(a => a.Ad != baglanti && !(yeni && a.SaltOkunur)).ToList();
         var satirlar = new List<KalemSatiri>();
         var izgara = new Grid();
+        bool silindi = false;
 
         void SatirEkle(Kayit? k)
         {
@@ -173,7 +183,7 @@ public static partial class KayitEkranlari
             {
                 var satir = satirlar[r];
                 for (int c = 0; c < satir.Hucreler.Count; c++) Koy(satir.Hucreler[c], r + 1, c);
-                Koy(Ui.Buton("×", "hayalet", null, () => { satirlar.Remove(satir); Diz(); }, "Satırı sil"), r + 1, alanlar.Count);
+                Koy(Ui.Buton("×", "hayalet", null, () => { satirlar.Remove(satir); silindi = true; Diz(); }, "Satırı sil"), r + 1, alanlar.Count);
             }
         }
 
@@ -186,22 +196,23 @@ public static partial class KayitEkranlari
         if (satirlar.Count == 0) SatirEkle(null);
         Diz();
 
-        List<Kayit> Oku()
+        List<Kayit>? Oku()
         {
             var sonuc = new List<Kayit>();
+            bool degisti = yeni || silindi;
             for (int i = 0; i < satirlar.Count; i++)
             {
                 var s = satirlar[i];
                 var k = new Kayit();
                 foreach (var d in s.Duzenleyiciler)
-                    try { k[d.Alan.Ad] = d.Oku(); }
+                    try { k[d.Alan.Ad] = d.Oku(); degisti |= d.Degisti(k[d.Alan.Ad]); }
                     catch (Hata e) { throw new Hata("Kalem " + (i + 1) + ": " + e.Message); }
                 bool bos = s.Duzenleyiciler.All(d => Cevir.Bos(k[d.Alan.Ad]) || Cevir.Metin(k[d.Alan.Ad]) == Cevir.Metin(d.Alan.VarsayilanDeger()));
                 if (s.Id == 0 && bos) continue;
                 if (s.Id > 0) k["id"] = s.Id;
                 sonuc.Add(k);
             }
-            return sonuc;
+            return degisti ? sonuc : null;
         }
 
         var tablo = alanlar.Count > 6 ? (UIElement)Ui.GenisTablo(izgara, alanlar.Count * 120) : izgara;

@@ -20,7 +20,7 @@ public static class Ui
         ["sertifika"] = "✓", ["yenile"] = "↻", ["belge"] = "▤", ["onay"] = "✔", ["uyari"] = "⚠", ["arsiv"] = "▣",
         ["kullanicilar"] = "☺", ["alet"] = "⚙", ["ara"] = "⌕", ["ekle"] = "+", ["filtre"] = "▽", ["indir"] = "⤓",
         ["yazdir"] = "⎙", ["grafik"] = "▥", ["geri"] = "←", ["ileri"] = "→", ["saat"] = "◷", ["whatsapp"] = "✆",
-        ["kitap"] = "▤",
+        ["kitap"] = "▤", ["olcu"] = "◔",
     };
 
     internal static string? Simge(string? ad) => ad is not null && Simgeler.TryGetValue(ad, out var s) ? s : null;

@@ -52,4 +52,24 @@ public sealed class ProgramVeriTestleri(ProgramFixture f)
         Assert.Equal(alet["sonraki_muayene_tarihi"], sonra["sonraki_muayene_tarihi"]);
         Assert.Equal("arizali", sonra["durum"]);
     });
+    [Fact]
+    public void Is_emri_duzenlemesi_yalniz_degisen_alanlar_ve_kalemsiz_kaydedilir() => f.GeriAlarak(app =>
+    {
+        // What the record form sends on an edit: the changed fields only, and null lines when the grid was untouched.
+        long tamam = app.Db.DegerTam("SELECT `id` FROM `is_emri` WHERE `durum` = 'tamamlandi' ORDER BY `id` LIMIT 1");
+        app.Kimlik.OturumAc(app.Db.DegerTam("SELECT `id` FROM `sistem_kullanici` WHERE `rol` = 'muhasebe'"));
+        Assert.Contains("yalnızca fatura", Assert.Throws<Hata>(() => app.Kaydet("is_emri", new Kayit { ["planlanan_saat"] = "07:00" }, tamam)).Message);
+        app.Kaydet("is_emri", new Kayit { ["fatura_durumu"] = "kesildi", ["fatura_no"] = "GIB2026000000123" }, tamam);
+        Assert.Equal("kesildi", app.Bul("is_emri", tamam)!.Metin("fatura_durumu"));
+
+        var satir = app.Db.Satir("SELECT e.`id`, e.`atanan` FROM `is_emri` e JOIN `is_emri_kalem` k ON k.`is_emri_id` = e.`id` JOIN `urun_hizmet` u ON u.`id` = k.`urun_hizmet_id` "
+            + "JOIN `sistem_kullanici` s ON s.`id` = e.`atanan` WHERE s.`rol` = 'teknisyen' AND ABS(k.`birim_fiyat` - u.`birim_fiyat`) > 0.005 ORDER BY e.`id` LIMIT 1")!;
+        long isEmri = satir.Id;
+        var kalemler = app.Kalemler("is_emri", isEmri);
+        app.Kimlik.OturumAc(satir.Tam("atanan"));
+        Assert.Contains("birim fiyatı değiştiremez", Assert.Throws<Hata>(() => app.Kaydet("is_emri", new Kayit(), isEmri, kalemler)).Message);
+        app.Kaydet("is_emri", new Kayit { ["planlanan_saat"] = "07:00" }, isEmri, null);
+        Assert.Equal("07:00", app.Bul("is_emri", isEmri)!.Metin("planlanan_saat"));
+        Assert.Equal(kalemler.Select(k => k.Id), app.Kalemler("is_emri", isEmri).Select(k => k.Id));
+    });
 }
