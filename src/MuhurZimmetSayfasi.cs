@@ -14,12 +14,13 @@ public static class MuhurZimmetSayfasi
 {
     private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
-    public static BelgeYazici TutanakBelgesi(Uygulama app, string islem, long kisi, string onek, string bas, string bit)
+    public static BelgeYazici TutanakBelgesi(Uygulama app, string islem, long kisi, string onek, string bas, string bit, IReadOnlyCollection<string>? nolar = null)
     {
         var turSecenek = app.Varlik("muhur").Alan("tur")?.Secenekler ?? [];
         onek = Tr.TrBuyuk(onek.Trim());
         // After a return the seals are back in stock, so the record lists stock seals; for issue
-        // and transfer it lists the seals now held by the given technician.
+        // and transfer it lists the seals now held by the given technician. When the operation's
+        // own numbers are given, only those are listed, so seals it skipped stay off the record.
         var kosul = islem == "iade"
             ? new Kosul { ["durum"] = "depoda" }
             : new Kosul { ["durum"] = "zimmette", ["zimmetli"] = kisi };
@@ -27,6 +28,7 @@ public static class MuhurZimmetSayfasi
         var liste = new List<Kayit>();
         foreach (var m in app.Listele("muhur", kosul, "muhur_no ASC"))
         {
+            if (nolar != null && !nolar.Contains(m.Metin("muhur_no"))) continue;
             // The range filter applies only when a prefix is given and both ends are all digits;
             // otherwise every seal in the matching state is listed.
             if (onek.Length > 0 && aralikli)
@@ -73,8 +75,8 @@ public static class MuhurZimmetSayfasi
         return yazici;
     }
 
-    public static void Tutanak(Uygulama app, string islem, long kisi, string onek, string bas, string bit) =>
-        DisaAktar.Pdf(app, TutanakBelgesi(app, islem, kisi, onek, bas, bit), "muhur-" + islem + "-tutanagi-" + Tr.Bugun());
+    public static void Tutanak(Uygulama app, string islem, long kisi, string onek, string bas, string bit, IReadOnlyCollection<string>? nolar = null) =>
+        DisaAktar.Pdf(app, TutanakBelgesi(app, islem, kisi, onek, bas, bit, nolar), "muhur-" + islem + "-tutanagi-" + Tr.Bugun());
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
@@ -98,7 +100,8 @@ public static class MuhurZimmetSayfasi
             // A missing or non-numeric person becomes 0, which prints as "—" on the record.
             string kisiS = Dv.Metin(b.Al("kisi")); long kisiA = Cevir.SayisalMi(kisiS) ? Cevir.Tam(kisiS) : 0;
             string onek = Dv.Metin(b.Al("onek")), bas = Dv.Metin(b.Al("bas")), bit = Dv.Metin(b.Al("bit"));
-            var sonS = Yatay(10, Buton("Tutanağı yazdır", "ikincil", "yazdir", () => Tutanak(app, sonIslem, kisiA, onek, bas, bit)),
+            var nolar = b.Al("nolar")?.Split('\n');
+            var sonS = Yatay(10, Buton("Tutanağı yazdır", "ikincil", "yazdir", () => Tutanak(app, sonIslem, kisiA, onek, bas, bit, nolar)),
                 Yazi("Son işlemin tutanağı: teslim eden ve alan imzalayıp dosyalayın.", false, 13, atlam: true));
             // Centres the hint text against the button in the horizontal row.
             if (sonS.Children[1] is FrameworkElement esS) esS.VerticalAlignment = VerticalAlignment.Center;
@@ -195,7 +198,7 @@ public static class MuhurZimmetSayfasi
             string isl = islem.SeciliDeger ?? "zimmet";
             // Zero or a non-numeric selection means no technician and is passed on as null.
             long? k = Cevir.SayisalMi(kisi.SeciliDeger) && Cevir.Tam(kisi.SeciliDeger) != 0 ? Cevir.Tam(kisi.SeciliDeger) : null;
-            string o = Dv.Metin(onek.Deger), bs = Dv.Metin(bas.Deger), bt = Dv.Metin(bit.Deger); bool islenenVar = false;
+            string o = Dv.Metin(onek.Deger), bs = Dv.Metin(bas.Deger), bt = Dv.Metin(bit.Deger); bool islenenVar = false; string islenenNolar = "";
             if (!DvArayuz.Dene(app, () =>
             {
                 var (islenen, atlanan) = Dv.MuhurZimmet(app, isl, o, bs, bt, k);
@@ -204,12 +207,12 @@ public static class MuhurZimmetSayfasi
                     islenen.Count + " mühür " + fiil + "." + (atlanan.Count > 0 ? " Uygun durumda olmadığı için atlanan: " + Tr.Kisalt(Dv.AralikOzeti(atlanan), 200) + "." : ""));
                 // Set inside the guarded action and read after it, so the print button is stored
                 // only when at least one seal actually changed state.
-                islenenVar = islenen.Count > 0;
+                islenenVar = islenen.Count > 0; islenenNolar = string.Join('\n', islenen);
             })) return;
             KayitIslemleri.Duyur("muhur");
             b.Parametreler.Clear();
-            // İşlem sonrası tutanak düğmesi: bu işlemi ve aralığı sorgu parametrelerinde sayfa boyunca taşı.
-            if (islenenVar) { b.Parametreler["son"] = isl; if (k is { } k2) b.Parametreler["kisi"] = k2.ToString(Inv); b.Parametreler["onek"] = o; b.Parametreler["bas"] = bs; b.Parametreler["bit"] = bt; }
+            // İşlem sonrası tutanak düğmesi: bu işlemi, aralığı ve işlenen numaraları sorgu parametrelerinde sayfa boyunca taşı.
+            if (islenenVar) { b.Parametreler["son"] = isl; if (k is { } k2) b.Parametreler["kisi"] = k2.ToString(Inv); b.Parametreler["onek"] = o; b.Parametreler["bas"] = bs; b.Parametreler["bit"] = bt; b.Parametreler["nolar"] = islenenNolar; }
             b.Yenile();
         });
         dugme.HorizontalAlignment = HorizontalAlignment.Left;

@@ -76,6 +76,13 @@ public sealed class BelgeTestleri(ProgramFixture f)
         foreach (var beklenen in new[] { "Mühür zimmet tutanağı", "Emre Demir", Dv.AralikOzeti(nolar), "Adet " + nolar.Count, "SYB-16-0427", "Teslim alan" })
             Assert.Contains(beklenen, metin);
         Assert.DoesNotContain("NS000001", metin);
+
+        // A return over a range that reaches into stock lists only the seals handed back.
+        var (iade, atlanan) = Dv.MuhurZimmet(app, "iade", "NS", "001041", "001060", null);
+        Assert.Contains("NS001060", atlanan);
+        metin = Metin(MuhurZimmetSayfasi.TutanakBelgesi(app, "iade", 0, "NS", "001041", "001060", iade));
+        Assert.Contains("Adet " + iade.Count, metin);
+        Assert.DoesNotContain("NS001060", metin);
     });
 
     [Fact]
