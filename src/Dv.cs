@@ -375,7 +375,7 @@ public static class Dv
             // A tolerance of 1e-9 keeps an error that exactly equals the MPE counted as passing
             // despite decimal rounding. The pass flag stays null when either the error or the MPE
             // is missing.
-            r["uygun"] = h != null && r["mpe"] != null ? (Math.Abs(h.Value) <= r.Ondalik("mpe") + 0.000000001m ? 1 : 0) : (object?)null;
+            r["uygun"] = h != null && r["mpe"] != null ? (Math.Abs(h.Value) <= r.Ondalik("mpe") + 0.000000001m ? 1 : 0) : null;
             sonuc.Add(r);
         }
         return sonuc;
@@ -493,7 +493,7 @@ public static class Dv
         // after-adjustment rows (flag 0).
         foreach (int once in ayarOncesi ? new[] { 1, 0 } : new[] { 0 })
             foreach (var n in noktalar)
-                satirlar.Add(new Kayit { ["test_turu"] = n.Tur, ["nokta"] = n.Nokta, ["yuk"] = n.Yuk, ["ayar_oncesi"] = once, ["e_degeri"] = yontem == "tarti_e" && e > 0m ? e : (object?)null, ["mpe"] = Mpe(tur, alet, n.Tur, n.Yuk, carpan), ["gosterge"] = null, ["ek_agirlik"] = null });
+                satirlar.Add(new Kayit { ["test_turu"] = n.Tur, ["nokta"] = n.Nokta, ["yuk"] = n.Yuk, ["ayar_oncesi"] = once, ["e_degeri"] = yontem == "tarti_e" && e > 0m ? e : null, ["mpe"] = Mpe(tur, alet, n.Tur, n.Yuk, carpan), ["gosterge"] = null, ["ek_agirlik"] = null });
         return satirlar;
     }
 
@@ -865,13 +865,13 @@ public static class Dv
         decimal gerekenKg = birim is "g" or "kg" or "t" ? BirimCevir(alet.Ondalik("max_kapasite"), alet.Metin("birim"), "kg") : 0m;
         // Candidates that cover the capacity come first, then the technician's own, then the
         // smallest one that is enough. When none is enough, the largest comes first.
-        var sırali = (from a in adaylar
+        var sirali = (from a in adaylar
                       let n = BirimCevir(Cevir.Ondalik(a["nominal_deger"]), a.Metin("birim"), "kg")
                       let yetYok = n < gerekenKg ? 1 : 0
                       let benim = a.Tam("zimmetli") != teknisyen ? 1 : 0
                       orderby yetYok, benim, (yetYok == 1 ? -n : n)
                       select a).ToList();
-        return sırali[0].Tam("id");
+        return sirali[0].Tam("id");
     }
 
     /// <summary>Müşterinin fiyat grubuna göre bayi/sözleşmeli fiyat; o kolon boşsa standart.</summary>

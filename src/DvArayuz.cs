@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using CY.Arayuz;
 using CY.Veri;
 using static CY.Veri.Cevir;
-using DV = DamgaVakti.Dv;
 
 namespace DamgaVakti;
 
@@ -22,12 +21,12 @@ public static class DvArayuz
 
     /// <summary>Muayene durumu rozeti (Dv.DurumRengi eşlemesiyle, anahtar-renk).</summary>
     public static UIElement MuayeneRozeti(string durum) =>
-        string.IsNullOrEmpty(durum) ? Ui.Yazi("—", muted: true, atlam: true) : Ui.Rozet(DV.DurumAdi(durum), DV.DurumRengi(durum), true);
+        string.IsNullOrEmpty(durum) ? Ui.Yazi("—", muted: true, atlam: true) : Ui.Rozet(Dv.DurumAdi(durum), Dv.DurumRengi(durum), true);
 
     /// <summary>Yoğun kartlardaki birincil değer için tipografi rolü (koyu, 400 değil).</summary>
     public static TextBlock Kalin(string metin) => Ui.Yazi(metin, kalin: true, boyut: 12.8);
 
-    public static bool Dene(Uygulama app, System.Action islem)
+    public static bool Dene(Uygulama app, Action islem)
     {
         // This returns true only when the action ran without throwing. Validation and application
         // errors are reported to the user and give false, while any other exception type passes
@@ -38,11 +37,7 @@ public static class DvArayuz
         return false;
     }
 
-    private static TextBlock Paragraf(params object[] parcalar)
-    {
-        var t = Ui.ZenginYazi(parcalar);
-        return t;
-    }
+    private static TextBlock Paragraf(params object[] parcalar) => Ui.ZenginYazi(parcalar);
 
     /// <summary>Müşteri kartının özet bölümü.</summary>
     public static UIElement MusteriOzeti(Kayit k, Uygulama app)
@@ -55,7 +50,7 @@ public static class DvArayuz
         };
         // The balance stat is added only for users allowed to see money. A positive balance (owed
         // to the firm) is red.
-        if (DV.ParaGorur(app))
+        if (Dv.ParaGorur(app))
         {
             decimal bakiye = k.Ondalik("bakiye");
             istatler.Add(Ui.Istatistik("Cari bakiye", Tr.ParaBicim(bakiye), "para",
@@ -95,7 +90,7 @@ public static class DvArayuz
         string yil = k.Metin("son_damga_yili");
         var istatler = new List<UIElement>
         {
-            Ui.Istatistik("Muayene durumu", DV.MuayeneDurum.GetValueOrDefault(durum, "—"), "takvim", DV.DurumRengi(durum),
+            Ui.Istatistik("Muayene durumu", Dv.MuayeneDurum.GetValueOrDefault(durum, "—"), "takvim", Dv.DurumRengi(durum),
                 vade.Length > 0 ? "Sonraki: " + Tr.TarihBicim(vade) + (kalan.HasValue ? " (" + kalan.Value.ToString(Inv) + " gün)" : "") : "Vade bilinmiyor"),
             Ui.Istatistik("Mevcut mühür", Bos(k["mevcut_muhur_no"]) ? "—" : k.Metin("mevcut_muhur_no"), "kilit", "mor",
                 servis.Length > 0 ? "Son servis: " + Tr.TarihBicim(servis) : null),
@@ -107,7 +102,7 @@ public static class DvArayuz
         if (k.Metin("kayit_tipi") == "pompa")
         {
             var tabancalar = app.Listele("olcu_aleti", new Kosul { ["ust_alet_id"] = k.Id }, "tabanca_no ASC");
-            var satirlar = tabancalar.Select(t => (object[])new object[]
+            var satirlar = tabancalar.Select(t => new object[]
             {
                 t.Metin("alet_no"), t["tabanca_no"] == null ? "" : t.Tam("tabanca_no").ToString(Inv), app.Goster("olcu_aleti", "urun_turu", t["urun_turu"]),
                 t.Metin("seri_no"), Tr.TarihBicim(t["sonraki_muayene_tarihi"]), MuayeneRozeti(t.Metin("muayene_durumu")),
@@ -164,7 +159,7 @@ public static class DvArayuz
     {
         // Any result other than the two known values, including partial measurement, falls to
         // "measurement missing".
-        var deg = DV.Degerlendir(app.Kalemler("servis_kaydi", k.Id));
+        var deg = Dv.Degerlendir(app.Kalemler("servis_kaydi", k.Id));
         string sonuc, renk;
         switch (deg.Sonuc)
         {
@@ -198,13 +193,13 @@ public static class DvArayuz
     /// Tıklanınca Vade radarı o aralıkla açılır.</summary>
     public static UIElement Serit(Uygulama app)
     {
-        bool para = DV.ParaGorur(app);
+        bool para = Dv.ParaGorur(app);
         // Opening the due radar from the strip is limited to office and technical-lead roles.
         // Others see plain boxes.
         bool radar = app.Kimlik.RolIzinli(new[] { "ofis", "teknik_sorumlu" });
         var dizi = new WrapPanel { Orientation = Orientation.Horizontal };
         // Boxes appear in the order the strip's values are returned.
-        foreach (var kutu in DV.VadeSeridi(app).Values)
+        foreach (var kutu in Dv.VadeSeridi(app).Values)
         {
             var icerik = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
             var sayi = Ui.Yazi(kutu.Adet.ToString(Inv), boyut: 19, kalin: true);
@@ -220,7 +215,7 @@ public static class DvArayuz
             if (para)
             {
                 // Turnover is rounded to whole lira before short formatting.
-                var ciro = Ui.Yazi(Tr.SayiKisa(DV.Yuvarla(kutu.Ciro, 0), 0) + " ₺", muted: true, boyut: 11);
+                var ciro = Ui.Yazi(Tr.SayiKisa(Dv.Yuvarla(kutu.Ciro, 0), 0) + " ₺", muted: true, boyut: 11);
                 ciro.HorizontalAlignment = HorizontalAlignment.Center;
                 icerik.Children.Add(ciro);
             }
@@ -235,12 +230,9 @@ public static class DvArayuz
             kart.SetResourceReference(Border.BorderBrushProperty, kutu.Gecmis ? "DangerBrush" : "LineBrush");
             if (radar)
             {
-                // The box is copied to a local so the handler opens this box's own date range and
-                // past flag.
-                var kb = kutu;
                 kart.ToolTip = kutu.Etiket + ": vade radarında aç";
                 Ui.Tiklanabilir(kart, () => Gezgin.Sayfa("vade-radari",
-                    new { bas = kb.Bas, bit = kb.Bit, gecikmis = kb.Gecmis ? 1 : 0 }), "LineStrongBrush");
+                    new { bas = kutu.Bas, bit = kutu.Bit, gecikmis = kutu.Gecmis ? 1 : 0 }), "LineStrongBrush");
             }
             dizi.Children.Add(kart);
         }
@@ -258,7 +250,7 @@ public static class DvArayuz
     }
 
     /// <summary>Huni adımı satırları (etiket + ilerleme çubuğu + sayı + yüzde) ve dönüşüm özeti.</summary>
-    public static UIElement Huni(DV.DonusumSonucu d, bool para)
+    public static UIElement Huni(Dv.DonusumSonucu d, bool para)
     {
         (string Ad, int Sayi)[] adimlar =
         {
@@ -331,10 +323,10 @@ public static class DvArayuz
         string bugun = Tr.Bugun();
         var satirlar = new List<object[]>();
 
-        if (DV.TeknisyenMi(app))
+        if (Dv.TeknisyenMi(app))
         {
             // With no current user id this counts seals held by id 0 instead of failing.
-            long zimmetim = app.Db.DegerTam("SELECT COUNT(*) FROM `muhur` WHERE `durum` = 'zimmette' AND `zimmetli` = ?", DV.KullaniciId(app).GetValueOrDefault());
+            long zimmetim = app.Db.DegerTam("SELECT COUNT(*) FROM `muhur` WHERE `durum` = 'zimmette' AND `zimmetli` = ?", Dv.KullaniciId(app).GetValueOrDefault());
             // The threshold comes from the sector setting, defaulting to 20. A holding equal to
             // the threshold is enough, and only a strictly smaller count gets the critical badge.
             UIElement deger = zimmetim >= app.SektorAyarTam("min_zimmet_muhur", 20)
@@ -357,7 +349,7 @@ public static class DvArayuz
             var kritik = new List<string>();
             // Only field users who have an active personnel row are checked. A returned id of 0 is
             // treated as no such row.
-            foreach (var (uid, ad) in DV.SahaKullanicilari(app))
+            foreach (var (uid, ad) in Dv.SahaKullanicilari(app))
                 if (app.Db.DegerTam("SELECT `id` FROM `personel` WHERE `kullanici_id` = ? AND `aktif` = 1", uid) != 0)
                 {
                     long zimmet = app.Db.DegerTam("SELECT COUNT(*) FROM `muhur` WHERE `durum` = 'zimmette' AND `zimmetli` = ?", uid);
