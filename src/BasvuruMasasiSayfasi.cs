@@ -19,10 +19,10 @@ public static class BasvuruMasasiSayfasi
     {
         var turler = Dv.AletTurleri(app);
         // Açık başvurudaki aletler havuza yeniden girmesin: aynı alete ikinci açık başvuru açılmaz.
-        var acikBasvurudaki = ((IEnumerable<long>)app.Db.KolonTam(
+        var acikBasvurudaki = app.Db.KolonTam(
             "SELECT DISTINCT k.`olcu_aleti_id` FROM `basvuru_kalem` k " +
             "JOIN `muayene_basvuru` b ON b.`id` = k.`muayene_basvuru_id` WHERE b.`durum` IN (?, ?, ?, ?)",
-            Dv.AcikBasvuru.Cast<object>().ToList())).ToHashSet();
+            Dv.AcikBasvuru.Cast<object>().ToList()).ToHashSet();
         // A ready service record counts only if it was done on or after the instrument's last
         // inspection. The COALESCE to a very early date lets never-inspected instruments keep all
         // their ready records. The ascending order is what makes the later loop keep the newest
@@ -125,7 +125,7 @@ public static class BasvuruMasasiSayfasi
                 var ilce = parca[2];
 
                 List<Kayit> kalemler = [];
-                var aramali = 0;
+                var tamirSonrasiSayisi = 0;
                 foreach (var alet in secilenler)
                 {
                     var h = hazirServis.GetValueOrDefault(alet.Id);
@@ -134,7 +134,7 @@ public static class BasvuruMasasiSayfasi
                     // instrument's own status is "yaklasan" or "gecikmis".
                     var tamir = alet.Metin("muayene_durumu") == "tamir_sonrasi"
                         || (h is not null && !Cevir.Bos(h["basvuru_son_tarih"]));
-                    aramali += tamir ? 1 : 0;
+                    tamirSonrasiSayisi += tamir ? 1 : 0;
                     kalemler.Add(new Kayit
                     {
                         ["olcu_aleti_id"] = alet.Id,
@@ -154,22 +154,22 @@ public static class BasvuruMasasiSayfasi
                 // "Konya Selçuklu Belediyesi Ölçü Ayar Memurluğu". Other authorities use the
                 // province prefix plus the display name, or the raw code if no display name
                 // exists.
-                var ustKurum = kurum == "belediye"
+                var kurumAdi = kurum == "belediye"
                     ? ilOnEk + (ilce != "—" ? ilce + " " : "") + "Belediyesi Ölçü Ayar Memurluğu"
                     : ilOnEk + Dv.Kurum.GetValueOrDefault(kurum, kurum);
 
                 // The "—" markers from the group key are turned back into null before saving.
-                var il4 = il != "—" ? il : null;
-                var ilce4 = ilce != "—" ? ilce : null;
+                var ilVeyaNull = il != "—" ? il : null;
+                var ilceVeyaNull = ilce != "—" ? ilce : null;
                 var basvuruKaydi = app.Kaydet("muayene_basvuru", new Kayit
                 {
                     ["muayene_kurumu"] = kurum,
-                    ["kurum_adi"] = ustKurum,
-                    ["il"] = il4,
-                    ["ilce"] = ilce4,
-                    ["basvuru_turu"] = aramali == kalemler.Count
+                    ["kurum_adi"] = kurumAdi,
+                    ["il"] = ilVeyaNull,
+                    ["ilce"] = ilceVeyaNull,
+                    ["basvuru_turu"] = tamirSonrasiSayisi == kalemler.Count
                         ? "tamir_sonrasi"
-                        : aramali > 0 ? "karma" : "periyodik",
+                        : tamirSonrasiSayisi > 0 ? "karma" : "periyodik",
                     ["basvuru_tarihi"] = Tr.Bugun(),
                     ["durum"] = "hazirlaniyor",
                 }, null, kalemler, KaydetSecenek.SessizSecenek);
@@ -188,7 +188,7 @@ public static class BasvuruMasasiSayfasi
         // A missing application throws Hata before anything is written.
         var bas = app.Bul("muayene_basvuru", basvuruId) ?? throw new Hata("Başvuru bulunamadı.");
         List<Kayit> kalemKayit = [];
-        Dictionary<string, int> tur = new()
+        Dictionary<string, int> sayilar = new()
         {
             ["uygun"] = 0, ["ret"] = 0, ["bekliyor"] = 0, ["sunulmadi"] = 0,
         };
@@ -197,11 +197,11 @@ public static class BasvuruMasasiSayfasi
             var g = girdiler.GetValueOrDefault(kalem.Id);
             // Tanınmayan sonuç değeri bekliyor sayılır.
             var sonuc = Dv.Metin(g?.Sonuc ?? kalem.Metin("sonuc"));
-            if (!tur.ContainsKey(sonuc))
+            if (!sayilar.ContainsKey(sonuc))
             {
                 sonuc = "bekliyor";
             }
-            tur[sonuc]++;
+            sayilar[sonuc]++;
 
             var yilGirdi = Dv.Metin(g?.DamgaYili);
             // A stamp year typed as a non-zero number is used as is. Otherwise the year comes from
@@ -237,16 +237,16 @@ public static class BasvuruMasasiSayfasi
         };
 
         app.Kaydet("muayene_basvuru", degerler, basvuruId, kalemKayit, KaydetSecenek.SessizSecenek);
-        return $"Sonuçlar işlendi: {tur["uygun"]} uygun (vadeleri yenilendi), {tur["ret"]} ret" +
-               (tur["ret"] > 0 ? " (tamir iş emri taslakları açıldı)" : "") +
-               (tur["bekliyor"] > 0 ? $", {tur["bekliyor"]} bekliyor" : "") + ".";
+        return $"Sonuçlar işlendi: {sayilar["uygun"]} uygun (vadeleri yenilendi), {sayilar["ret"]} ret" +
+               (sayilar["ret"] > 0 ? " (tamir iş emri taslakları açıldı)" : "") +
+               (sayilar["bekliyor"] > 0 ? $", {sayilar["bekliyor"]} bekliyor" : "") + ".";
     }
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
         // Clearing the parameters also drops "v" and "id", so after switching tabs only "sekme"
         // and "basvuru" decide the selected application.
-        void Kipla(string s, long basvuru = 0)
+        void SekmeAc(string s, long basvuru = 0)
         {
             b.Parametreler.Clear();
             b.Parametreler["sekme"] = s;
@@ -281,8 +281,8 @@ public static class BasvuruMasasiSayfasi
 
         var turler = Dv.AletTurleri(app);
         Border segment = Ui.Segment([
-            ("Başvuru havuzu", sekme == "havuz", new Action(() => Kipla("havuz"))),
-            ("Sonuç girişi", sekme == "sonuc", new Action(() => Kipla("sonuc")))]);
+            ("Başvuru havuzu", sekme == "havuz", () => SekmeAc("havuz")),
+            ("Sonuç girişi", sekme == "sonuc", () => SekmeAc("sonuc"))]);
         segment.HorizontalAlignment = HorizontalAlignment.Left;
         Yigin govde = Ui.Dikey(16, segment);
 
@@ -298,7 +298,7 @@ public static class BasvuruMasasiSayfasi
         SecimAlani secim = Ui.Secim(null, secenekler, seciliId != 0 ? seciliId.ToString(Inv) : null, "Açık başvuru seçin…");
         secim.Width = 460;
         var acButon = Ui.Buton("Aç", "ikincil", "ileri",
-            () => Kipla("sonuc", Cevir.SayisalMi(secim.SeciliDeger) ? Cevir.Tam(secim.SeciliDeger) : 0));
+            () => SekmeAc("sonuc", Cevir.SayisalMi(secim.SeciliDeger) ? Cevir.Tam(secim.SeciliDeger) : 0));
         govde.Children.Add(Ui.Kart(Ui.Yatay(10, secim, acButon)));
 
         // An id that no longer exists is handled like no selection.
@@ -350,9 +350,9 @@ public static class BasvuruMasasiSayfasi
                 kutular.Add(cb);
                 StackPanel vade = new();
                 var rozet = DvArayuz.MuayeneRozeti(oncelik);
-                if (rozet is FrameworkElement rel)
+                if (rozet is FrameworkElement fe)
                 {
-                    rel.HorizontalAlignment = HorizontalAlignment.Left;
+                    fe.HorizontalAlignment = HorizontalAlignment.Left;
                 }
 
                 vade.Children.Add(rozet);
@@ -363,7 +363,7 @@ public static class BasvuruMasasiSayfasi
                     vade.Children.Add(sonGun);
                 }
                 var aletId = alet.Id;
-                UIElement servisU = hazir is null
+                UIElement servisHucresi = hazir is null
                     ? Ui.Yazi("—", true, 13, false, true)
                     : Ui.Baglanti(hazir.Metin("servis_no"), () => Gezgin.Ac("servis_kaydi", hazir.Tam("id")));
                 hucreler.Add([cb,
@@ -372,7 +372,7 @@ public static class BasvuruMasasiSayfasi
                     Ui.IkiSatir(tur?.Metin("ad") ?? "—", $"{alet.Metin("marka")} {alet.Metin("model")}".Trim() + $" · SN {alet.Metin("seri_no")}"),
                     vade,
                     Cevir.Bos(alet["sonraki_muayene_tarihi"]) ? "—" : Tr.TarihBicim(alet["sonraki_muayene_tarihi"]),
-                    servisU,
+                    servisHucresi,
                     Tr.ParaBicim(tur?.Ondalik("muayene_harci") ?? 0, "₺")]);
             }
 
@@ -491,7 +491,7 @@ public static class BasvuruMasasiSayfasi
             girdiler.Add((kalem.Id, sonuc, yil, no, ret));
             var aid = alet?.Id ?? 0;
             satirlar.Add([
-                alet is null ? "—" : (object)Ui.Dikey(0, Ui.Baglanti(alet.Metin("alet_no"), () => Gezgin.Ac("olcu_aleti", aid)), Ui.Yazi($"SN {alet.Metin("seri_no")}", true, 11.5, false, false)),
+                alet is null ? "—" : Ui.Dikey(0, Ui.Baglanti(alet.Metin("alet_no"), () => Gezgin.Ac("olcu_aleti", aid)), Ui.Yazi($"SN {alet.Metin("seri_no")}", true, 11.5, false, false)),
                 alet is not null ? app.GorunumAdi("musteri", alet.Tam("musteri_id")) : "—",
                 turler.GetValueOrDefault(alet?.Tam("alet_turu_id") ?? 0)?.Metin("ad") ?? "—",
                 sonuc,

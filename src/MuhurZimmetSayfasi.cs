@@ -7,7 +7,7 @@ using static CY.Arayuz.Ui;
 
 namespace DamgaVakti;
 
-/// <summary>💍 Mühür envanteri ve teknisyen zimmeti: depo girişi (toplu), zimmet / iade / devir (tutanaklı),
+/// <summary>Mühür envanteri ve teknisyen zimmeti: depo girişi (toplu), zimmet / iade / devir (tutanaklı),
 /// teknisyen stok özeti ve depodaki aralıkları. Fire, iptal ve kayıp durumları Mühürler listesindeki durum
 /// akışından (kullanılanlarla tutarlı/onaylı) geçer.</summary>
 public static class MuhurZimmetSayfasi
@@ -62,10 +62,10 @@ public static class MuhurZimmetSayfasi
             ("Adet", $"**{liste.Count}**")]));
         var satirlar = liste.Select((m, i) =>
         {
-            string ad = m.Metin("zimmet_tarihi");
+            string tarih = m.Metin("zimmet_tarihi");
             // Falls back to the stock entry date when the seal has no issue date, and shows the
             // raw type code when it has no option label.
-            return (IReadOnlyList<string>)[(i + 1).ToString(Inv), m.Metin("muhur_no"), turSecenek.GetValueOrDefault(m.Metin("tur"), m.Metin("tur")), BelgeBicim.Kacis(m.Metin("parti_no")), Tr.TarihBicim(ad.Length > 0 ? ad : m["giris_tarihi"])];
+            return (IReadOnlyList<string>)[(i + 1).ToString(Inv), m.Metin("muhur_no"), turSecenek.GetValueOrDefault(m.Metin("tur"), m.Metin("tur")), BelgeBicim.Kacis(m.Metin("parti_no")), Tr.TarihBicim(tarih.Length > 0 ? tarih : m["giris_tarihi"])];
         }).ToList();
         // A placeholder row keeps the table printable when nothing matches.
         if (satirlar.Count == 0) satirlar.Add(["", "Bu aralıkta mühür yok.", "", "", ""]);
@@ -98,14 +98,14 @@ public static class MuhurZimmetSayfasi
         if (sonIslem is "zimmet" or "iade" or "devir")
         {
             // A missing or non-numeric person becomes 0, which prints as "—" on the record.
-            string kisiS = Dv.Metin(b.Al("kisi")); long kisiA = Cevir.SayisalMi(kisiS) ? Cevir.Tam(kisiS) : 0;
+            string kisiMetin = Dv.Metin(b.Al("kisi")); long kisiId = Cevir.SayisalMi(kisiMetin) ? Cevir.Tam(kisiMetin) : 0;
             string onek = Dv.Metin(b.Al("onek")), bas = Dv.Metin(b.Al("bas")), bit = Dv.Metin(b.Al("bit"));
             var nolar = b.Al("nolar")?.Split('\n');
-            var sonS = Yatay(10, Buton("Tutanağı yazdır", "ikincil", "yazdir", () => Tutanak(app, sonIslem, kisiA, onek, bas, bit, nolar)),
+            var sonSatir = Yatay(10, Buton("Tutanağı yazdır", "ikincil", "yazdir", () => Tutanak(app, sonIslem, kisiId, onek, bas, bit, nolar)),
                 Yazi("Son işlemin tutanağı: teslim eden ve alan imzalayıp dosyalayın.", false, 13, atlam: true));
             // Centres the hint text against the button in the horizontal row.
-            if (sonS.Children[1] is FrameworkElement esS) esS.VerticalAlignment = VerticalAlignment.Center;
-            govde.Children.Add(Kart(sonS));
+            if (sonSatir.Children[1] is FrameworkElement ipucu) ipucu.VerticalAlignment = VerticalAlignment.Center;
+            govde.Children.Add(Kart(sonSatir));
         }
 
         govde.Children.Add(DengeliIzgara([
@@ -127,19 +127,17 @@ public static class MuhurZimmetSayfasi
             if (nolar.Count == 0 && otuzKullanilan == 0 && app.Db.DegerTam("SELECT `id` FROM `personel` WHERE `kullanici_id` = ? AND `aktif` = 1", kid) == 0)
                 continue;
             // Holdings below the minimum setting (default 20) get a red "critical" badge.
-            UIElement zimmetS = nolar.Count >= minZimmet ? Yazi(nolar.Count.ToString(Inv), false, 13)
+            UIElement zimmetHucresi = nolar.Count >= minZimmet ? Yazi(nolar.Count.ToString(Inv), false, 13)
                 : Yatay(6, Yazi(nolar.Count.ToString(Inv), false, 13), Rozet("kritik", "kirmizi", true));
-            if (zimmetS is FrameworkElement esZ) esZ.HorizontalAlignment = HorizontalAlignment.Right;
+            if (zimmetHucresi is FrameworkElement zimmetFe) zimmetFe.HorizontalAlignment = HorizontalAlignment.Right;
             // Range summaries are cut to 160 characters per row and 600 for stock, to keep the
             // layout bounded.
             string aralik = Tr.Kisalt(Dv.AralikOzeti(nolar), 160);
-            // Copy into a local so each row's button prints the record for its own technician.
-            long k = kid;
-            satirlar.Add([DvArayuz.Kalin(ad), zimmetS,
+            satirlar.Add([DvArayuz.Kalin(ad), zimmetHucresi,
                 Yazi(aralik.Length > 0 ? aralik : "—", true, 12, atlam: true),
                 otuzKullanilan.ToString(Inv),
                 bekleyen > 0 ? Rozet(bekleyen.ToString(Inv), "turuncu", true) : "0",
-                nolar.Count > 0 ? Buton("Tutanak", "hayalet", "yazdir", () => Tutanak(app, "zimmet", k, "", "", "")) : null]);
+                nolar.Count > 0 ? Buton("Tutanak", "hayalet", "yazdir", () => Tutanak(app, "zimmet", kid, "", "", "")) : null]);
         }
         govde.Children.Add(Kart(Tablo([
             new TabloSutunu("Teknisyen", false, "1.2*"), new TabloSutunu("Zimmette", sağaYaslı: true), new TabloSutunu("Numara aralıkları", false, "2.4*"),
@@ -197,11 +195,11 @@ public static class MuhurZimmetSayfasi
         {
             string isl = islem.SeciliDeger ?? "zimmet";
             // Zero or a non-numeric selection means no technician and is passed on as null.
-            long? k = Cevir.SayisalMi(kisi.SeciliDeger) && Cevir.Tam(kisi.SeciliDeger) != 0 ? Cevir.Tam(kisi.SeciliDeger) : null;
+            long? kisiId = Cevir.SayisalMi(kisi.SeciliDeger) && Cevir.Tam(kisi.SeciliDeger) != 0 ? Cevir.Tam(kisi.SeciliDeger) : null;
             string o = Dv.Metin(onek.Deger), bs = Dv.Metin(bas.Deger), bt = Dv.Metin(bit.Deger); bool islenenVar = false; string islenenNolar = "";
             if (!DvArayuz.Dene(app, () =>
             {
-                var (islenen, atlanan) = Dv.MuhurZimmet(app, isl, o, bs, bt, k);
+                var (islenen, atlanan) = Dv.MuhurZimmet(app, isl, o, bs, bt, kisiId);
                 string fiil = isl switch { "zimmet" => "zimmetlendi", "iade" => "depoya iade alındı", _ => "devredildi" };
                 app.Bildir(islenen.Count > 0 ? "basari" : "uyari",
                     islenen.Count + " mühür " + fiil + "." + (atlanan.Count > 0 ? " Uygun durumda olmadığı için atlanan: " + Tr.Kisalt(Dv.AralikOzeti(atlanan), 200) + "." : ""));
@@ -212,7 +210,7 @@ public static class MuhurZimmetSayfasi
             KayitIslemleri.Duyur("muhur");
             b.Parametreler.Clear();
             // İşlem sonrası tutanak düğmesi: bu işlemi, aralığı ve işlenen numaraları sorgu parametrelerinde sayfa boyunca taşı.
-            if (islenenVar) { b.Parametreler["son"] = isl; if (k is { } k2) b.Parametreler["kisi"] = k2.ToString(Inv); b.Parametreler["onek"] = o; b.Parametreler["bas"] = bs; b.Parametreler["bit"] = bt; b.Parametreler["nolar"] = islenenNolar; }
+            if (islenenVar) { b.Parametreler["son"] = isl; if (kisiId is { } id) b.Parametreler["kisi"] = id.ToString(Inv); b.Parametreler["onek"] = o; b.Parametreler["bas"] = bs; b.Parametreler["bit"] = bt; b.Parametreler["nolar"] = islenenNolar; }
             b.Yenile();
         });
         dugme.HorizontalAlignment = HorizontalAlignment.Left;

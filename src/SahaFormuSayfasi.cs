@@ -30,12 +30,12 @@ public static class SahaFormuSayfasi
     /// <summary>Sayfa gövdesi.</summary>
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
-        var div = Dv.Metin(b.Al("v"));
+        var v = Dv.Metin(b.Al("v"));
         var nesneId = SayiParam(b, "id");
         // With v = "olcu_aleti" or v = "is_emri", the generic id fills that slot and overrides any
         // separate "alet" or "is_emri" parameter.
-        var aletId = div == "olcu_aleti" ? nesneId : SayiParam(b, "alet");
-        var isEmriId = div == "is_emri" ? nesneId : SayiParam(b, "is_emri");
+        var aletId = v == "olcu_aleti" ? nesneId : SayiParam(b, "alet");
+        var isEmriId = v == "is_emri" ? nesneId : SayiParam(b, "is_emri");
         var uid = Dv.KullaniciId(app) ?? 0;
         var teknisyenMi = Dv.TeknisyenMi(app);
         var q = Dv.Metin(b.Al("q"));
@@ -138,10 +138,10 @@ public static class SahaFormuSayfasi
         }
 
         // Açık işler listesi.
-        var isKosulu = new Kosul { ["durum"] = (object)new[] { "acik", "planlandi", "sahada" } };
+        var isKosulu = new Kosul { ["durum"] = new[] { "acik", "planlandi", "sahada" } };
         if (teknisyenMi) isKosulu["atanan"] = uid;
         var isler = app.Listele("is_emri", isKosulu, "planlanan_tarih ASC, id ASC", 30);
-        var satirlar2 = isler.Select(ie =>
+        var isSatirlari = isler.Select(ie =>
         {
             var plan = ie.Metin("planlanan_tarih");
             // Ordinal comparison assumes both dates use the same sortable text form, so a planned
@@ -161,7 +161,7 @@ public static class SahaFormuSayfasi
         }).ToList();
         govde.Children.Add(Kart(
             Tablo([new TabloSutunu("İş emri"), new TabloSutunu("Müşteri", false, "2*"), "İş", new TabloSutunu("Plan"),
-                   "Teknisyen", "Durum"], satirlar2,
+                   "Teknisyen", "Durum"], isSatirlari,
                 null, i => BaglamAyarla(new { v = "is_emri", id = isler[i].Id }),
                 "Açık iş emri yok."),
             teknisyenMi ? "Bana atanan açık iş emirleri" : "Açık iş emirleri"));
@@ -301,9 +301,9 @@ public static class SahaFormuSayfasi
             }));
             if (!Cevir.Bos(aletTuru?["kontrol_listesi"]))
             {
-                var km = new Expander { Header = "Saha kontrol listesi", Content = Yazi(aletTuru!.Metin("kontrol_listesi"), false, 13, false, true), Margin = new Thickness(0, 4, 0, 0) };
-                km.SetResourceReference(Control.ForegroundProperty, "TextBrush");
-                formIcerik.Children.Add(km);
+                var kontrolListesi = new Expander { Header = "Saha kontrol listesi", Content = Yazi(aletTuru!.Metin("kontrol_listesi"), false, 13, false, true), Margin = new Thickness(0, 4, 0, 0) };
+                kontrolListesi.SetResourceReference(Control.ForegroundProperty, "TextBrush");
+                formIcerik.Children.Add(kontrolListesi);
             }
             govde.Children.Add(Kart(formIcerik, "Servis kaydı aç"));
         }
@@ -408,9 +408,8 @@ public static class SahaFormuSayfasi
             durum.Children.Add(Buton("İşe başla", "ikincil", "saat", () => Gec(app, ieId, "sahada", izinliMusteri, b)));
         if (ie.Metin("durum") is "acik" or "planlandi" or "sahada")
             durum.Children.Add(Buton("İşi tamamla", "basari", "onay", () => Gec(app, ieId, "tamamlandi", izinliMusteri, b)));
-        // This holds the customer's phone number despite the variable name; an empty value shows
-        // "—".
-        var adres = musteri?.Metin("telefon") ?? string.Empty;
+        // An empty phone number shows "—".
+        var telefon = musteri?.Metin("telefon") ?? string.Empty;
         UIElement musteriHucre = musteri is null || Cevir.Bos(musteri["adres"])
             ? Yazi(musteri?.Metin("unvan") ?? string.Empty, false, 13, false, true)
             : IkiSatir(musteri.Metin("unvan"), musteri.Metin("adres") + " " + musteri.Metin("ilce"));
@@ -427,7 +426,7 @@ public static class SahaFormuSayfasi
             TanimListesi(
                 ("İş emri", baslik),
                 ("Müşteri", musteriHucre),
-                ("Telefon", adres.Length > 0 ? Tr.TelefonBicim(adres) : "—"),
+                ("Telefon", telefon.Length > 0 ? Tr.TelefonBicim(telefon) : "—"),
                 ("İş", isMetni),
                 ("Not", ie.Metin("notlar"))));
         if (durum.Children.Count > 0) govdeKutu.Children.Add(durum);

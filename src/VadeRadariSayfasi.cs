@@ -62,11 +62,11 @@ public static class VadeRadariSayfasi {
             (app.Varlik("musteri").Alan("musteri_turu")?.Secenekler ?? Dv.MusteriTuru).Select(x => new SecimOgesi(x.Key, x.Value)),
             f.MusteriTuru.Length > 0 ? f.MusteriTuru : null, "Tüm müşteri türleri");
         mtSecim.Width = 200;
-        var ilceleri = ((List<object?>)app.Db.Kolon("SELECT DISTINCT `ilce` FROM `olcu_aleti` WHERE `ilce` IS NOT NULL AND `ilce` <> '' ORDER BY `ilce`")).Select(Cevir.Metin).ToList();
+        var ilceleri = app.Db.Kolon("SELECT DISTINCT `ilce` FROM `olcu_aleti` WHERE `ilce` IS NOT NULL AND `ilce` <> '' ORDER BY `ilce`").Select(Cevir.Metin).ToList();
         var ilceSecim = Ui.Secim(null, ilceleri.Select(x => new SecimOgesi(x, x)),
             f.Ilce.Length > 0 ? f.Ilce : null, "Tüm ilçeler");
         ilceSecim.Width = 170;
-        var sureButonu = Ui.Buton("Süz", icon: "filtre", stil: "ikincil", tikla: () => {
+        var suzButonu = Ui.Buton("Süz", icon: "filtre", stil: "ikincil", tikla: () => {
             // An empty date picker keeps the currently applied date instead of falling back to the
             // default window.
             string yBas = basGirdi.Deger?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? bas;
@@ -85,7 +85,7 @@ public static class VadeRadariSayfasi {
         });
         var vadeYazi = Ui.Yazi("Vade", kalin: true, boyut: 13);
         var filtreSatiri = new WrapPanel();
-        foreach (var oge in new UIElement[] { vadeYazi, basGirdi, bitGirdi, gecikmisKutu, turSecim, mtSecim, ilceSecim, sureButonu }) {
+        foreach (var oge in new UIElement[] { vadeYazi, basGirdi, bitGirdi, gecikmisKutu, turSecim, mtSecim, ilceSecim, suzButonu }) {
             if (oge is FrameworkElement ogeFe) {
                 ogeFe.Margin = new Thickness(0, 4, 10, 4);
                 ogeFe.VerticalAlignment = VerticalAlignment.Center;
@@ -109,7 +109,7 @@ public static class VadeRadariSayfasi {
         icerik.Children.Add(Ui.DengeliIzgara(ozet, ozet.Count));
 
         // Müşteri bazında tablo
-        var link = Ui.Buton("Excel / CSV", icon: "indir", stil: "hayalet", tikla: () => VadeRadariSayfasi.Liste(app, gruplar, para, bas, bit), ipucu: "SMS / e-posta / mektup birleştirme için liste (ticari ileti izni sütunuyla)");
+        var aktarButon = Ui.Buton("Excel / CSV", icon: "indir", stil: "hayalet", tikla: () => Liste(app, gruplar, para, bas, bit), ipucu: "SMS / e-posta / mektup birleştirme için liste (ticari ileti izni sütunuyla)");
         if (gruplar.Count == 0) {
             icerik.Children.Add(Ui.Kart(Ui.Bos("Bu filtrede vadesi gelen alet yok.", "takvim")));
         } else {
@@ -130,13 +130,13 @@ public static class VadeRadariSayfasi {
                 // Negative values mean the date has passed; e.g. due 3 days ago gives -3, shown as
                 // "3 gün geçti" in the danger colour.
                 long gun = Tr.GunFarki(bugun, ilk["sonraki_muayene_tarihi"]);
-                var sec = new CheckBox { VerticalAlignment = System.Windows.VerticalAlignment.Center, ToolTip = "Seç", Tag = mid };
+                var sec = new CheckBox { VerticalAlignment = VerticalAlignment.Center, ToolTip = "Seç", Tag = mid };
                 secimler.Add(sec);
-                var alData = new StackPanel { Children = { DvArayuz.Kalin(g.Aletler.Count.ToString(CultureInfo.InvariantCulture)) } };
+                var aletHucresi = new StackPanel { Children = { DvArayuz.Kalin(g.Aletler.Count.ToString(CultureInfo.InvariantCulture)) } };
                 // At most four instrument numbers are listed; the rest are summarised, e.g. 7
                 // instruments show four links and "+3 alet".
-                foreach (var a in g.Aletler.Take(4)) { long aid = a.Id; alData.Children.Add(Ui.Yatay(6, Ui.Baglanti(a.Metin("alet_no"), () => Gezgin.Ac("olcu_aleti", aid)), DvArayuz.MuayeneRozeti(a.Metin("muayene_durumu")))); }
-                if (g.Aletler.Count > 4) alData.Children.Add(Ui.Yazi("+" + (g.Aletler.Count - 4).ToString(CultureInfo.InvariantCulture) + " alet", true, 11.5, false, true));
+                foreach (var a in g.Aletler.Take(4)) { long aid = a.Id; aletHucresi.Children.Add(Ui.Yatay(6, Ui.Baglanti(a.Metin("alet_no"), () => Gezgin.Ac("olcu_aleti", aid)), DvArayuz.MuayeneRozeti(a.Metin("muayene_durumu")))); }
+                if (g.Aletler.Count > 4) aletHucresi.Children.Add(Ui.Yazi("+" + (g.Aletler.Count - 4).ToString(CultureInfo.InvariantCulture) + " alet", true, 11.5, false, true));
                 var son = sonHatirlat.GetValueOrDefault(mid); var acik = acikTeklif.GetValueOrDefault(mid);
                 // A refusal wins over everything; otherwise a merchant customer or one with
                 // explicit consent is allowed, and anyone else shows "onay yok". The CSV export
@@ -145,9 +145,7 @@ public static class VadeRadariSayfasi {
                 // WhatsApp number falls back to the plain telephone; the same fallback is repeated
                 // wherever a message is built.
                 string wa = m.Metin("whatsapp"); if (wa.Length == 0) wa = m.Metin("telefon");
-                string il = m.Metin("ilce");
-                // A per-iteration copy of the id is captured by the click handlers below.
-                long midKop = mid;
+                string ilce = m.Metin("ilce");
                 UIElement sonHucre;
                 if (son != null) {
                     var sonRozet = Ui.SecimRozeti(app, "hatirlatma", "sonuc", son["sonuc"]);
@@ -167,14 +165,14 @@ public static class VadeRadariSayfasi {
                 }
                 satirlar.Add(new object?[] {
                     sec,
-                    Ui.Dikey(2, Ui.Baglanti(m.Metin("unvan"), () => Gezgin.Ac("musteri", midKop)), Ui.Yazi(app.Goster("musteri", "musteri_turu", m["musteri_turu"]) + " · " + (il.Length > 0 ? il : "—"), true, 11.5, false, true)),
-                    alData,
+                    Ui.Dikey(2, Ui.Baglanti(m.Metin("unvan"), () => Gezgin.Ac("musteri", mid)), Ui.Yazi(app.Goster("musteri", "musteri_turu", m["musteri_turu"]) + " · " + (ilce.Length > 0 ? ilce : "—"), true, 11.5, false, true)),
+                    aletHucresi,
                     Ui.IkiSatir(Tr.TarihBicim(ilk["sonraki_muayene_tarihi"]), gun >= 0 ? gun.ToString(CultureInfo.InvariantCulture) + " gün kaldı" : Math.Abs(gun).ToString(CultureInfo.InvariantCulture) + " gün geçti", renkAnahtari: gun < 0 ? "DangerBrush" : null),
                     para ? Tr.ParaBicim(g.Ciro, "₺") : "—",
                     sonHucre,
                     acikHucre,
                     iletiRozet,
-                    wa.Length > 0 ? Ui.Buton("WhatsApp", icon: "whatsapp", stil: "basari", tikla: () => { if (VadeRadariSayfasi.WaHatirlat(app, f, midKop)) b.Yenile(); }, ipucu: "Fiyatsız vade hatırlatması; iletişim kaydı yazılır") : Ui.Yazi("tel yok", muted: true, boyut: 13),
+                    wa.Length > 0 ? Ui.Buton("WhatsApp", icon: "whatsapp", stil: "basari", tikla: () => { if (WaHatirlat(app, f, mid)) b.Yenile(); }, ipucu: "Fiyatsız vade hatırlatması; iletişim kaydı yazılır") : Ui.Yazi("tel yok", muted: true, boyut: 13),
                 });
             }
             var tablo = Ui.Tablo(new[] {
@@ -189,18 +187,18 @@ public static class VadeRadariSayfasi {
                 // query.
                 var aletler = secilen.SelectMany(x => gruplar.TryGetValue(x, out var g) ? g.Aletler : new List<Kayit>()).ToList();
                 if (aletler.Count == 0) { app.Bildir("uyari", "Teklif için en az bir müşteri seçin."); return; }
-                var sonuc = (musteri: new List<long>(), atlanan: 0);
+                var sonuc = (teklifler: new List<long>(), atlanan: 0);
                 // Bulk quote creation runs inside one database transaction; if it throws, the
                 // error is reported and nothing after this line runs.
                 if (!DvArayuz.Dene(app, () => sonuc = app.Db.Islem(() => Dv.TopluTeklif(app, aletler, "vade_radari")))) return;
                 KayitIslemleri.Duyur("teklif");
-                app.Bildir(sonuc.musteri.Count > 0 ? "basari" : "uyari", sonuc.musteri.Count.ToString() + " müşteri için taslak teklif oluşturuldu" + (sonuc.atlanan > 0 ? $"; açık teklifi olan {sonuc.atlanan} alet atlandı" : "") + ". Kontrol edip gönderin.");
+                app.Bildir(sonuc.teklifler.Count > 0 ? "basari" : "uyari", sonuc.teklifler.Count.ToString() + " müşteri için taslak teklif oluşturuldu" + (sonuc.atlanan > 0 ? $"; açık teklifi olan {sonuc.atlanan} alet atlandı" : "") + ". Kontrol edip gönderin.");
                 Gezgin.Liste("teklif", new { durum = "taslak" });
             });
             // Users without write permission on quotes see only the export button.
             var topluSatir = app.Kimlik.Izin("teklif", "yaz")
-                ? Ui.Yatay(6, topluTeklif, link)
-                : (UIElement)link;
+                ? Ui.Yatay(6, topluTeklif, aktarButon)
+                : (UIElement)aktarButon;
             icerik.Children.Add(Ui.Kart(tablo, "Müşteri bazında vadeler", topluSatir));
             icerik.Children.Add(Ui.Ipucu("WhatsApp düğmesi ayarlardaki şablonla fiyatsız yasal hatırlatma hazırlar, sizin WhatsApp hesabınızda açar ve iletişim kaydını (7 gün sonrası takip tarihiyle) yazar. Toplu teklif, seçilen müşterilerin listelenen aletleri için alet başına hizmet satırı ve alet türü başına KDV'siz harç satırı içerir; açık teklifte olan aletler atlanır. Fiyat, müşterinin fiyat grubuna göre (bayi / sözleşmeli) seçilir."));
         }
@@ -265,7 +263,7 @@ public static class VadeRadariSayfasi {
         if (t == null || m == null) return Ui.Kart(Ui.Bos("Teklif bulunamadı.", "belge"));
         string wa = m.Metin("whatsapp"); if (wa.Length == 0) wa = m.Metin("telefon");
         string mesaj = TeklifMesaji(app, t, m);
-        var sonuc = Dv.WaLink(wa, mesaj);
+        var link = Dv.WaLink(wa, mesaj);
         long tid = t.Id;
         var icerik = Ui.Dikey(16);
         // These warnings only inform; the text says saving is blocked, which the shown code leaves
@@ -282,7 +280,7 @@ public static class VadeRadariSayfasi {
                 ("Müşteri", m.Metin("unvan")), ("WhatsApp", telForm.Length > 0 ? telForm : "—"), ("Tutar", Tr.ParaBicim(t["genel_toplam"], "₺"))),
             mesajKart);
         // The send button appears only when a WhatsApp link could be built from the number.
-        if (sonuc != null) {
+        if (link != null) {
             var acButonu = Ui.Buton("WhatsApp'ı aç ve iletişim kaydı yaz", icon: "whatsapp", stil: "basari", tikla: () => { if (TeklifWhatsApp(app, tid)) b.Yenile(); });
             acButonu.HorizontalAlignment = HorizontalAlignment.Left;
             kart.Children.Add(acButonu);
