@@ -162,7 +162,7 @@ public static class DvBelgeler
                 var hata = Dv.HataHesapla(r);
                 var sonuc = !hata.HasValue ? "ölçülmedi"
                     : Cevir.NullVeyaBos(r["mpe"]) ? "—"
-                    : System.Math.Abs(hata.Value) <= r.Ondalik("mpe") + 0.000000001m ? "Uygun" : "UYGUN DEĞİL";
+                    : Math.Abs(hata.Value) <= r.Ondalik("mpe") + 0.000000001m ? "Uygun" : "UYGUN DEĞİL";
                 // The percentage is error relative to the applied load, e.g. E = 0.5 at L = 200
                 // gives 0.25; a zero, negative or empty load leaves "—" to avoid dividing by zero.
                 var hataYuzde = hata.HasValue && r.Ondalik("yuk") > 0m ? Tr.SayiKisa(hata.Value * 100m / r.Ondalik("yuk"), 3) : "—";
@@ -182,10 +182,10 @@ public static class DvBelgeler
     {
         var kalemler = app.Kalemler("muayene_basvuru", kayit.Id);
         var turler = Dv.AletTurleri(app);
-        var saban = CY.Veri.Cevir.Metin(app.Ayar("firma_adi", ""));
+        var firmaAdi = Cevir.Metin(app.Ayar("firma_adi", ""));
         var yetki = app.SektorAyarMetin("yetki_belge_no", "");
-        var btur = app.Goster("muayene_basvuru", "basvuru_turu", kayit["basvuru_turu"]);
-        var myer = app.Goster("muayene_basvuru", "muayene_yeri", kayit["muayene_yeri"]);
+        var basvuruTuru = app.Goster("muayene_basvuru", "basvuru_turu", kayit["basvuru_turu"]);
+        var muayeneYeri = app.Goster("muayene_basvuru", "muayene_yeri", kayit["muayene_yeri"]);
 
         var satirlar = new List<IReadOnlyList<string>>();
         decimal harc = 0;
@@ -226,21 +226,21 @@ public static class DvBelgeler
         // An empty application date falls back to today's date.
         b.Paragraf(Tr.TarihUzun(tarih.Length > 0 ? tarih : Tr.Bugun(), false), Hiza.Sag);
         b.Paragraf("**" + K(Tr.TrBuyuk(kayit.Metin("kurum_adi"))) + "**" + (ilce.Length > 0 ? "\n" + K(ilce) : string.Empty), Hiza.Orta);
-        b.Paragraf("**Konu:** Ölçü aletlerinin muayenesi hk. (" + K(btur) + ")");
+        b.Paragraf("**Konu:** Ölçü aletlerinin muayenesi hk. (" + K(basvuruTuru) + ")");
         var dekont = kayit.Metin("dekont_no");
         b.Paragraf(
-            "Firmamız " + K(saban) + (yetki.Length > 0 ? " (servis yetki belgesi no: " + K(yetki) + ")" : string.Empty)
+            "Firmamız " + K(firmaAdi) + (yetki.Length > 0 ? " (servis yetki belgesi no: " + K(yetki) + ")" : string.Empty)
             + " tarafından servis ve ayar hizmeti verilen, aşağıdaki listede müşteri, adres, tür ve seri numaraları yazılı "
             + kalemler.Count.ToString(Inv) + " adet ölçü aletinin 3516 sayılı Ölçüler ve Ayar Kanunu ve ilgili muayene yönetmeliği kapsamında "
-            + K(Tr.TrKucuk(btur)) + " muayenesinin yapılmasını"
-            + (Cevir.Bos(kayit["muayene_yeri"]) ? string.Empty : " (" + K(Tr.TrKucuk(myer)) + ")")
+            + K(Tr.TrKucuk(basvuruTuru)) + " muayenesinin yapılmasını"
+            + (Cevir.Bos(kayit["muayene_yeri"]) ? string.Empty : " (" + K(Tr.TrKucuk(muayeneYeri)) + ")")
             + " arz ederiz. Muayene harçları toplamı " + Tr.ParaBicim(harc, "₺")
             + (dekont.Length > 0 ? " olup " + K(dekont) + " numaralı dekontla yatırılmıştır" : " olup dekont ekte sunulacaktır")
             + ".", Hiza.Iki);
         b.Paragraf("Gereğini bilgilerinize arz ederiz.");
         // Without a company name the signature block is titled "Firma"; an empty responsible user
         // leaves the name unset.
-        var imza = new Imza(saban.Length > 0 ? saban : "Firma", Cevir.Bos(kayit["sorumlu"]) ? null : app.KullaniciAdi(kayit.Tam("sorumlu")), "Yetkili imza / kaşe");
+        var imza = new Imza(firmaAdi.Length > 0 ? firmaAdi : "Firma", Cevir.Bos(kayit["sorumlu"]) ? null : app.KullaniciAdi(kayit.Tam("sorumlu")), "Yetkili imza / kaşe");
         b.IkiSutun(sol => sol.Bosluk(), sag => sag.Imzalar(imza));
 
         b.Paragraf("**Ek:** Alet listesi (" + kalemler.Count.ToString(Inv) + " alet, " + musteriId.Count.ToString(Inv) + " müşteri)"

@@ -165,11 +165,11 @@ public static class DvRaporlar
 
         List<object[]> satirlar = [.. veri.Select(s =>
         {
-            UIElement altet = s.Alet is null ? Ui.Yazi("—", true, 13, false, true) : Ui.IkiSatir(s.Alet.Metin("alet_no"), "SN " + s.Alet.Metin("seri_no"));
-            UIElement asokulenMuhur = s.Uyusmaz
+            UIElement aletHucresi = s.Alet is null ? Ui.Yazi("—", true, 13, false, true) : Ui.IkiSatir(s.Alet.Metin("alet_no"), "SN " + s.Alet.Metin("seri_no"));
+            UIElement sokulenMuhur = s.Uyusmaz
                 ? Ui.Yatay(6, Ui.Yazi(s.Servis?.Metin("eski_muhur_no") ?? "", false, 13, false), Ui.Rozet("uyuşmazlık", "kirmizi", true))
                 : Ui.Yazi(s.Servis?.Metin("eski_muhur_no") ?? "", false, 13, false);
-            return new object[] { DvArayuz.Kalin(s.Muhur.Metin("muhur_no")), app.Goster("muhur", "tur", s.Muhur["tur"]), Ui.SecimRozeti(app, "muhur", "durum", s.Muhur["durum"]), Tr.TarihSaatBicim(s.Tarih), s.Kisi, s.Musteri, altet, s.Muhur.Metin("muhur_konumu"), s.Servis is not null ? s.Servis.Metin("servis_no") : "—", asokulenMuhur };
+            return new object[] { DvArayuz.Kalin(s.Muhur.Metin("muhur_no")), app.Goster("muhur", "tur", s.Muhur["tur"]), Ui.SecimRozeti(app, "muhur", "durum", s.Muhur["durum"]), Tr.TarihSaatBicim(s.Tarih), s.Kisi, s.Musteri, aletHucresi, s.Muhur.Metin("muhur_konumu"), s.Servis is not null ? s.Servis.Metin("servis_no") : "—", sokulenMuhur };
         })];
 
         // The export captures the period resolved on this render, not any unsaved edits in the
