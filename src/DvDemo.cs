@@ -33,7 +33,7 @@ public static class DvDemo
     /// </summary>
     public static void Yukle(Uygulama app)
     {
-        #region T
+        #region Alet şablonları
 
         // Default values for a class III retail scale. Only scales made in 2025 or later get a
         // warranty end date, 200 days from today.
@@ -107,7 +107,7 @@ public static class DvDemo
         // Catalogue tuples hold code, name, type, unit, list price, dealer price, contract price
         // and VAT. A dealer or contract price of 0 is stored as null and not as a zero price.
         // Stock is only set for parts.
-        foreach (var (kod, ad, tur, birim, f, b, k3, kdv) in new[] {
+        foreach (var (kod, ad, tur, birim, fiyat, bayi, sozlesmeli, kdv) in new[] {
             ("H-001", "Elektronik terazi muayene hazırlığı ve ayarı", "hizmet", "alet", 750m, 650m, 600m, 20m),
             ("H-002", "Kuyumcu terazisi (sınıf II) muayene hazırlığı ve ayarı", "hizmet", "alet", 1100m, 950m, 900m, 20m),
             ("H-003", "Platform baskül muayene hazırlığı ve ayarı", "hizmet", "alet", 1400m, 1200m, 1150m, 20m),
@@ -125,7 +125,7 @@ public static class DvDemo
             ("HR-001", "Muayene harcı yansıtma", "harc", "alet", 150m, 0m, 0m, 0m),
         })
             u[kod] = app.Kaydet("urun_hizmet", new Kayit { ["kod"] = kod, ["ad"] = ad, ["tur"] = tur, ["birim"] = birim,
-                ["birim_fiyat"] = f, ["bayi_fiyat"] = b == 0 ? null : b, ["sozlesmeli_fiyat"] = k3 == 0 ? null : k3,
+                ["birim_fiyat"] = fiyat, ["bayi_fiyat"] = bayi == 0 ? null : bayi, ["sozlesmeli_fiyat"] = sozlesmeli == 0 ? null : sozlesmeli,
                 ["kdv_orani"] = kdv, ["stok_miktari"] = tur == "parca" ? Sayi(2, 12) : null, ["aktif"] = 1 }, null, null, S);
 
         // ---------- Alet türleri ----------
@@ -313,10 +313,10 @@ public static class DvDemo
             ["akaryakit_sayaci"] = "Pulser kapağı", ["lpg_sayaci"] = "Pulser kapağı", ["taksimetre"] = "Arka bağlantı soketi"
         };
 
-        #region I
+        #region İş emirleri, servis kayıtları, başvurular ve teklifler
 
         // 1) Tamamlandı — Kardelen (periyodik; sözleşmeli fiyat)
-        long k = app.Kaydet("is_emri", new Kayit
+        long isK = app.Kaydet("is_emri", new Kayit
         {
             ["musteri_id"] = m["kardelen"], ["tur"] = "periyodik_hazirlik", ["talep_tarihi"] = Zaman(-16, "10:00"),
             ["planlanan_tarih"] = Tarih(-10), ["planlanan_saat"] = "09:00", ["atanan"] = tekn1, ["durum"] = "planlandi",
@@ -324,15 +324,15 @@ public static class DvDemo
         }, null, [Kalem("H-001", "t2", 1, 600), Kalem("H-001", "t3", 1, 600), Kalem("Y-001", null, 1, 500)], S);
         // The last true argument turns on the before-adjustment readings used to build the
         // measurement rows.
-        ServisKaydi("t2", tekn1, Zaman(-10, "09:40"), "kontrol,ayar", "NS001001", new Kayit { ["is_emri_id"] = k, ["ariza_tanimi"] = "Doğrusallıkta Max yükte +2e sapma bulundu.", ["yapilan_islem"] = "Kalibrasyon menüsünden ayar yapıldı, mühür yenilendi." }, 0.6m, null, true);
-        ServisKaydi("t3", tekn1, Zaman(-10, "10:25"), "kontrol,ayar", "NS001002", new Kayit { ["is_emri_id"] = k, ["ariza_tanimi"] = "Sıfır kayması.", ["yapilan_islem"] = "Sıfır ve açıklık ayarı yapıldı." }, 0.6m);
+        ServisKaydi("t2", tekn1, Zaman(-10, "09:40"), "kontrol,ayar", "NS001001", new Kayit { ["is_emri_id"] = isK, ["ariza_tanimi"] = "Doğrusallıkta Max yükte +2e sapma bulundu.", ["yapilan_islem"] = "Kalibrasyon menüsünden ayar yapıldı, mühür yenilendi." }, 0.6m, null, true);
+        ServisKaydi("t3", tekn1, Zaman(-10, "10:25"), "kontrol,ayar", "NS001002", new Kayit { ["is_emri_id"] = isK, ["ariza_tanimi"] = "Sıfır kayması.", ["yapilan_islem"] = "Sıfır ve açıklık ayarı yapıldı." }, 0.6m);
         // The status becomes done only after the service records are saved under this work order.
-        app.Kaydet("is_emri", new Kayit { ["durum"] = "tamamlandi", ["baslama_zamani"] = Zaman(-10, "09:15"), ["bitis_zamani"] = Zaman(-10, "11:05"), ["imzalayan_ad"] = "Serkan Tunç" }, k, null, S);
+        app.Kaydet("is_emri", new Kayit { ["durum"] = "tamamlandi", ["baslama_zamani"] = Zaman(-10, "09:15"), ["bitis_zamani"] = Zaman(-10, "11:05"), ["imzalayan_ad"] = "Serkan Tunç" }, isK, null, S);
 
         // 2) Tamamlandı + kapandı — İnegöl (köprü kantarı + baskül)
         long isI = app.Kaydet("is_emri", new Kayit { ["musteri_id"] = m["inegol"], ["tur"] = "periyodik_hazirlik", ["talep_tarihi"] = Zaman(-60, "10:00"),
             ["planlanan_tarih"] = Tarih(-52), ["atanan"] = tekn1, ["durum"] = "planlandi" },
-            default, [Kalem("H-004", "kk1"), Kalem("H-003", "b2"), Kalem("Y-001", null, 2, null, "Yol ücreti (İnegöl, gidiş-dönüş)")], S);
+            null, [Kalem("H-004", "kk1"), Kalem("H-003", "b2"), Kalem("Y-001", null, 2, null, "Yol ücreti (İnegöl, gidiş-dönüş)")], S);
         ServisKaydi("kk1", tekn1, Zaman(-52, "10:00"), "kontrol,ayar", "NS001003", new Kayit { ["is_emri_id"] = isI, ["etalon1_id"] = i["set10t"], ["etalon2_id"] = i["set500"], ["yapilan_islem"] = "Köşe (eksantrik) ayarı ve açıklık ayarı yapıldı." }, 0.5m, null, true);
         ServisKaydi("b2", tekn1, Zaman(-52, "14:30"), "kontrol,ayar", "NS001004", new Kayit { ["is_emri_id"] = isI, ["etalon1_id"] = i["set500"] }, 0.6m);
         app.Kaydet("is_emri", new Kayit { ["durum"] = "tamamlandi", ["baslama_zamani"] = Zaman(-52, "09:30"), ["bitis_zamani"] = Zaman(-52, "16:10") }, isI, null, S);
@@ -341,40 +341,40 @@ public static class DvDemo
         app.Kaydet("is_emri", new Kayit { ["durum"] = "kapandi", ["fatura_durumu"] = "kesildi", ["fatura_no"] = "NOE2026000000" + Sayi(100, 999), ["fatura_tarihi"] = Tarih(-50), ["ettn"] = Md5("ieB") }, isI, null, S);
 
         // 3) Tamamlandı + kapandı — altın
-        long n = app.Kaydet("is_emri", new Kayit { ["musteri_id"] = m["altin"], ["tur"] = "periyodik_hazirlik", ["talep_tarihi"] = Zaman(-58, "10:00"),
-            ["planlanan_tarih"] = Tarih(-52), ["atanan"] = tekn2, ["durum"] = "planlandi" }, default, [Kalem("H-002", "k1"), Kalem("H-002", "k2")], S);
-        ServisKaydi("k1", tekn2, Zaman(-52, "11:00"), "kontrol,ayar", "NS001026", new Kayit { ["is_emri_id"] = n, ["etalon1_id"] = i["f1"], ["ariza_tanimi"] = "Rüzgârlık çatlak, ayar kayması." }, 0.6m);
-        ServisKaydi("k2", tekn2, Zaman(-52, "11:45"), "kontrol,ayar", "NS001027", new Kayit { ["is_emri_id"] = n, ["etalon1_id"] = i["f1"] }, 0.6m);
-        app.Kaydet("is_emri", new Kayit { ["durum"] = "tamamlandi", ["baslama_zamani"] = Zaman(-52, "10:40"), ["bitis_zamani"] = Zaman(-52, "12:30") }, n, null, S);
-        app.Kaydet("is_emri", new Kayit { ["durum"] = "kapandi", ["fatura_durumu"] = "kesildi", ["fatura_no"] = "NOE2026000000" + Sayi(100, 999), ["fatura_tarihi"] = Tarih(-51), ["ettn"] = Md5("ieC") }, n, null, S);
+        long isA = app.Kaydet("is_emri", new Kayit { ["musteri_id"] = m["altin"], ["tur"] = "periyodik_hazirlik", ["talep_tarihi"] = Zaman(-58, "10:00"),
+            ["planlanan_tarih"] = Tarih(-52), ["atanan"] = tekn2, ["durum"] = "planlandi" }, null, [Kalem("H-002", "k1"), Kalem("H-002", "k2")], S);
+        ServisKaydi("k1", tekn2, Zaman(-52, "11:00"), "kontrol,ayar", "NS001026", new Kayit { ["is_emri_id"] = isA, ["etalon1_id"] = i["f1"], ["ariza_tanimi"] = "Rüzgârlık çatlak, ayar kayması." }, 0.6m);
+        ServisKaydi("k2", tekn2, Zaman(-52, "11:45"), "kontrol,ayar", "NS001027", new Kayit { ["is_emri_id"] = isA, ["etalon1_id"] = i["f1"] }, 0.6m);
+        app.Kaydet("is_emri", new Kayit { ["durum"] = "tamamlandi", ["baslama_zamani"] = Zaman(-52, "10:40"), ["bitis_zamani"] = Zaman(-52, "12:30") }, isA, null, S);
+        app.Kaydet("is_emri", new Kayit { ["durum"] = "kapandi", ["fatura_durumu"] = "kesildi", ["fatura_no"] = "NOE2026000000" + Sayi(100, 999), ["fatura_tarihi"] = Tarih(-51), ["ettn"] = Md5("ieC") }, isA, null, S);
 
         // 4) Muayene başvuruları: İnegöl (uygun) ve kuyumcu terazileri (biri ret)
-        long dm = Basvuru(new Kayit { ["muayene_kurumu"] = "il_mudurlugu", ["kurum_adi"] = "Bursa Sanayi ve Teknoloji İl Müdürlüğü", ["il"] = "Bursa", ["ilce"] = "İnegöl",
+        long inegolBasvurusu = Basvuru(new Kayit { ["muayene_kurumu"] = "il_mudurlugu", ["kurum_adi"] = "Bursa Sanayi ve Teknoloji İl Müdürlüğü", ["il"] = "Bursa", ["ilce"] = "İnegöl",
             ["basvuru_turu"] = "tamir_sonrasi", ["muayene_yeri"] = "yerinde", ["basvuru_tarihi"] = Tarih(-48), ["randevu_tarihi"] = Tarih(-40), ["durum"] = "randevu_verildi",
             ["evrak_no"] = "E-" + Sayi(1000000, 9999999), ["dekont_no"] = "DKT-" + Sayi(100000, 999999), ["sorumlu"] = teknikK }, ["kk1", "b2"], "tamir_sonrasi");
         // No results given, so both instruments pass.
-        Sonuclandir(dm, new Dictionary<long, (string, string)>(), Tarih(-40));
-        long dp = Basvuru(new Kayit { ["muayene_kurumu"] = "il_mudurlugu", ["kurum_adi"] = "Bursa Sanayi ve Teknoloji İl Müdürlüğü", ["il"] = "Bursa", ["ilce"] = "Osmangazi",
+        Sonuclandir(inegolBasvurusu, new Dictionary<long, (string, string)>(), Tarih(-40));
+        long kuyumcuBasvurusu = Basvuru(new Kayit { ["muayene_kurumu"] = "il_mudurlugu", ["kurum_adi"] = "Bursa Sanayi ve Teknoloji İl Müdürlüğü", ["il"] = "Bursa", ["ilce"] = "Osmangazi",
             ["basvuru_turu"] = "tamir_sonrasi", ["muayene_yeri"] = "kurumda", ["basvuru_tarihi"] = Tarih(-47), ["randevu_tarihi"] = Tarih(-41), ["durum"] = "randevu_verildi",
             ["dekont_no"] = "DKT-" + Sayi(100000, 999999), ["sorumlu"] = teknikK }, ["k1", "k2"], "tamir_sonrasi");
         // Keyed by instrument id, so only k1 is rejected and k2 passes.
-        Sonuclandir(dp, new Dictionary<long, (string, string)> { [a["k1"]] = ("ret", "Eksantrik testte 2. köşe izin verilen hatayı aştı; yük hücresi değişimi gerekli.") }, Tarih(-41));
+        Sonuclandir(kuyumcuBasvurusu, new Dictionary<long, (string, string)> { [a["k1"]] = ("ret", "Eksantrik testte 2. köşe izin verilen hatayı aştı; yük hücresi değişimi gerekli.") }, Tarih(-41));
         // Gets the follow-up work order made for the rejected line. When none exists the next step
         // is skipped.
-        long retIs = app.Db.DegerTam("SELECT `ret_is_emri_id` FROM `basvuru_kalem` WHERE `muayene_basvuru_id` = ? AND `sonuc` = ?", dp, "ret");
+        long retIs = app.Db.DegerTam("SELECT `ret_is_emri_id` FROM `basvuru_kalem` WHERE `muayene_basvuru_id` = ? AND `sonuc` = ?", kuyumcuBasvurusu, "ret");
         if (retIs != 0)
             // Reddedilen terazi için yük hücresi değişimi planla
             app.Kaydet("is_emri", new Kayit { ["durum"] = "planlandi", ["planlanan_tarih"] = Tarih(2), ["planlanan_saat"] = "14:00", ["atanan"] = tekn2 }, retIs,
                 [Kalem("P-001", "k1", 1, 2800, "Yük hücresi değişimi (kuyumcu terazisi)"), Kalem("H-010", "k1", 1.5m)], S);
 
         // 5) Taksimetre tarife + mühürleme — Çekirge durağı
-        long r = app.Kaydet("is_emri", new Kayit { ["musteri_id"] = m["cekirge"], ["tur"] = "tarife_degisikligi", ["talep_tarihi"] = Zaman(-8, "10:00"),
+        long isC = app.Kaydet("is_emri", new Kayit { ["musteri_id"] = m["cekirge"], ["tur"] = "tarife_degisikligi", ["talep_tarihi"] = Zaman(-8, "10:00"),
             ["planlanan_tarih"] = Tarih(-5), ["atanan"] = tekn2, ["durum"] = "planlandi", ["notlar"] = "UKOME 2026/14 sayılı tarife kararı: BUR-2026/2." },
-            default, [Kalem("H-008", "tx3"), Kalem("H-008", "tx4"), Kalem("H-008", "tx5")], S);
+            null, [Kalem("H-008", "tx3"), Kalem("H-008", "tx4"), Kalem("H-008", "tx5")], S);
         // Each taxi meter gets its own new seal and a time slot on the same day.
-        foreach (var (aletA, ek) in new[] { ("tx3", "NS001028"), ("tx4", "NS001029"), ("tx5", "NS001030") })
-            ServisKaydi(aletA, tekn2, Zaman(-5, aletA == "tx3" ? "10:00" : (aletA == "tx4" ? "10:30" : "11:05")), "kontrol,tarife_programlama", ek, new Kayit { ["is_emri_id"] = r, ["eski_tarife"] = "BUR-2025/1", ["yeni_tarife"] = "BUR-2026/2" }, 0.6m);
-        app.Kaydet("is_emri", new Kayit { ["durum"] = "tamamlandi", ["baslama_zamani"] = Zaman(-5, "09:45"), ["bitis_zamani"] = Zaman(-5, "11:40"), ["imzalayan_ad"] = "İsmail Er" }, r, null, S);
+        foreach (var (aletA, muhurNo) in new[] { ("tx3", "NS001028"), ("tx4", "NS001029"), ("tx5", "NS001030") })
+            ServisKaydi(aletA, tekn2, Zaman(-5, aletA == "tx3" ? "10:00" : (aletA == "tx4" ? "10:30" : "11:05")), "kontrol,tarife_programlama", muhurNo, new Kayit { ["is_emri_id"] = isC, ["eski_tarife"] = "BUR-2025/1", ["yeni_tarife"] = "BUR-2026/2" }, 0.6m);
+        app.Kaydet("is_emri", new Kayit { ["durum"] = "tamamlandi", ["baslama_zamani"] = Zaman(-5, "09:45"), ["bitis_zamani"] = Zaman(-5, "11:40"), ["imzalayan_ad"] = "İsmail Er" }, isC, null, S);
         Basvuru(new Kayit { ["muayene_kurumu"] = "belediye", ["kurum_adi"] = "Bursa Osmangazi Belediyesi Ölçü Ayar Memurluğu", ["il"] = "Bursa", ["ilce"] = "Osmangazi",
             ["basvuru_turu"] = "tarife", ["muayene_yeri"] = "kurumda", ["basvuru_tarihi"] = bugun, ["durum"] = "hazirlaniyor", ["sorumlu"] = ofis }, ["tx3", "tx4", "tx5"], "tarife");
 
@@ -383,7 +383,7 @@ public static class DvDemo
             ["basvuru_turu"] = "karma", ["muayene_yeri"] = "yerinde", ["basvuru_tarihi"] = Tarih(-3), ["randevu_tarihi"] = Tarih(3), ["durum"] = "randevu_verildi",
             ["evrak_no"] = "E-" + Sayi(1000000, 9999999), ["dekont_no"] = "DKT-" + Sayi(100000, 999999), ["sorumlu"] = teknikK }, ["t2", "t3", "e1"], "tamir_sonrasi");
         // 6b) Vadesi geçmiş tabancalara toplu muayene hazırlık teklifi
-        var st1 = Dv.TopluTeklif(app, Aletler(["g1", "g2", "g3", "g4"]), "vade_radari", Tarih(-30)).Item1[0];
+        var st1 = Dv.TopluTeklif(app, Aletler(["g1", "g2", "g3", "g4"]), "vade_radari", Tarih(-30)).Teklifler[0];
         app.Kaydet("teklif", new Kayit { ["durum"] = "gonderildi", ["gonderim_kanali"] = "whatsapp", ["gonderim_zamani"] = Zaman(-29, "10:00") }, st1, null, S);
         app.Kaydet("teklif", new Kayit { ["durum"] = "kabul" }, st1, null, S);
         // Acceptance sets is_emri_id on the quote, and the rest of this block needs it.
@@ -397,33 +397,33 @@ public static class DvDemo
         app.Kaydet("is_emri", new Kayit { ["durum"] = "tamamlandi", ["baslama_zamani"] = Zaman(-20, "09:10"), ["bitis_zamani"] = Zaman(-20, "12:00"), ["imzalayan_ad"] = "Tuncay Bal" }, is1, null, S);
 
         // 6c) Lojistik köprü kantarı ve baskül — teklif kabul edildi
-        var st2 = Dv.TopluTeklif(app, Aletler(["kk3", "b3"]), "vade_radari", Tarih(-25)).Item1[0];
+        var st2 = Dv.TopluTeklif(app, Aletler(["kk3", "b3"]), "vade_radari", Tarih(-25)).Teklifler[0];
         app.Kaydet("teklif", new Kayit { ["durum"] = "gonderildi", ["gonderim_kanali"] = "eposta", ["gonderim_zamani"] = Zaman(-24, "10:00") }, st2, null, S);
         app.Kaydet("teklif", new Kayit { ["durum"] = "kabul" }, st2, null, S);
         long is2 = app.Db.DegerTam("SELECT `is_emri_id` FROM `teklif` WHERE `id` = ?", st2);
         app.Kaydet("is_emri", new Kayit { ["durum"] = "planlandi", ["planlanan_tarih"] = Tarih(5), ["planlanan_saat"] = "08:30", ["atanan"] = tekn1 }, is2, null, S);
 
         // 7) Kardelen — teklif gönderildi, yanıt bekleniyor
-        var st3 = Dv.TopluTeklif(app, Aletler(["t1", "t4", "b1"]), "vade_radari", Tarih(-6)).Item1[0];
+        var st3 = Dv.TopluTeklif(app, Aletler(["t1", "t4", "b1"]), "vade_radari", Tarih(-6)).Teklifler[0];
         app.Kaydet("teklif", new Kayit { ["durum"] = "gonderildi", ["gonderim_kanali"] = "whatsapp", ["gonderim_zamani"] = Zaman(-6, "15:20") }, st3, null, S);
         Dv.TopluTeklif(app, Aletler(["h2"]), "vade_radari", Tarih(-3));
         Dv.TopluTeklif(app, Aletler(["u1"]), "vade_radari", Tarih(-2));
 
         // Taksi — teklif reddedildi
         long td = app.Kaydet("teklif", new Kayit { ["musteri_id"] = m["alirza"], ["tarih"] = Tarih(-40), ["kaynak"] = "vade_radari", ["durum"] = "gonderildi", ["gonderim_kanali"] = "elden" },
-            default, [Kalem("H-007", "tx2"), Kalem("HR-001", null, 1, 150, "Muayene harcı (müşteri adına yatırılır) — Taksimetre")], S);
+            null, [Kalem("H-007", "tx2"), Kalem("HR-001", null, 1, 150, "Muayene harcı (müşteri adına yatırılır) — Taksimetre")], S);
         app.Kaydet("teklif", new Kayit { ["durum"] = "red", ["red_nedeni"] = "baska_servis", ["notlar"] = "Durak anlaşmalı başka servisle çalışacağını bildirdi." }, td, null, S);
 
         // 8) Bugün — sahada: Nilüfer akaryakıt iş emri; Mudanya arıza (garanti)
         long isN = app.Kaydet("is_emri", new Kayit { ["musteri_id"] = m["nilufer"], ["tur"] = "periyodik_hazirlik", ["talep_tarihi"] = Zaman(-4, "10:00"),
             ["planlanan_tarih"] = bugun, ["planlanan_saat"] = "09:00", ["atanan"] = tekn1, ["durum"] = "sahada", ["baslama_zamani"] = Zaman(0, "09:05"),
             ["notlar"] = "Ada 1 dört tabanca periyodik muayene hazırlığı; Ada 2 LPG kontrolü." },
-            default, [Kalem("H-005", "n1", 1, 1100), Kalem("H-005", "n2", 1, 1100), Kalem("H-005", "n3", 1, 1100), Kalem("H-005", "n4", 1, 1100)], S);
+            null, [Kalem("H-005", "n1", 1, 1100), Kalem("H-005", "n2", 1, 1100), Kalem("H-005", "n3", 1, 1100), Kalem("H-005", "n4", 1, 1100)], S);
         ServisKaydi("n1", tekn1, Zaman(0, "09:20"), "kontrol", null, new Kayit { ["is_emri_id"] = isN, ["muayeneye_hazir"] = 1, ["urun_sicakligi"] = 18.5m, ["ortam_sicakligi"] = 16.0m });
         long isM = app.Kaydet("is_emri", new Kayit { ["musteri_id"] = m["mudanya"], ["tur"] = "ariza_tamir", ["oncelik"] = "acil", ["talep_tarihi"] = Zaman(-12, "10:00"),
             ["planlanan_tarih"] = bugun, ["planlanan_saat"] = "13:30", ["atanan"] = tekn1, ["servis_yeri"] = "yerinde", ["garanti_kapsami"] = 1,
             ["teslim_alma_tarihi"] = Tarih(-12), ["durum"] = "sahada", ["notlar"] = "Hal salonu 1. tezgâh baskülü Max yükte fazla gösteriyor (garanti kapsamında)." },
-            default, [Kalem("H-010", "h1", 2, 0, "Arıza tespit ve tamir işçiliği (garanti kapsamında)"), Kalem("P-001", "h1", 1, 0, "Yük hücresi değişimi (garanti)")], S);
+            null, [Kalem("H-010", "h1", 2, 0, "Arıza tespit ve tamir işçiliği (garanti kapsamında)"), Kalem("P-001", "h1", 1, 0, "Yük hücresi değişimi (garanti)")], S);
         // bozuk = 6 marks a faulty measurement row for the failing scale.
         ServisKaydi("h1", tekn1, Zaman(0, "13:50"), "kontrol", null, new Kayit { ["is_emri_id"] = isM, ["ariza_tanimi"] = "Max yükte izin verilen hatanın üzerinde sapma; 3 numaralı yük hücresi arızalı.",
             ["notlar"] = "Parça değişimi sonrası yeniden ölçülecek." }, 0.6m, 6, true);
@@ -431,16 +431,16 @@ public static class DvDemo
         // 9) Kestel terazi arızası — planlandı (vadesi de geçmiş)
         app.Kaydet("is_emri", new Kayit { ["musteri_id"] = m["kestel"], ["tur"] = "ariza_tamir", ["talep_tarihi"] = Zaman(-1, "10:00"), ["planlanan_tarih"] = Tarih(1),
             ["atanan"] = tekn2, ["durum"] = "planlandi", ["notlar"] = "Terazi açılışta hata veriyor. Muayene vadesi de geçmiş: muayene hazırlığı teklif edilecek." },
-            default, [Kalem("H-010", "ks1")], S);
+            null, [Kalem("H-010", "ks1")], S);
 
         // Gürsu köprü kantarı — henüz atanmamış iş emri
         app.Kaydet("is_emri", new Kayit { ["musteri_id"] = m["gursu"], ["tur"] = "periyodik_hazirlik", ["talep_tarihi"] = Zaman(-2, "10:00"),
             ["atanan"] = null, ["durum"] = "acik", ["notlar"] = "Köprü kantarı vadesi yaklaşıyor; 10 t test ağırlıklarının kalibrasyonu yenilenince planlanacak." },
-            default, [Kalem("H-004", "kk2")], S);
+            null, [Kalem("H-004", "kk2")], S);
 
         #endregion
 
-        #region M
+        #region Hatırlatmalar ve tahsilatlar
 
         // ---------- Hatırlatma geçmişi ----------
         foreach (var (mus, gun, tur, nitelik, kanal, sonuc, takipGun) in new (string, int, string, string, string, string, int?)[]
@@ -465,37 +465,37 @@ public static class DvDemo
         {
             // The customer and its instruments (pumps excluded by kayit_tipi) feed the message
             // text and the instrument list.
-            var vad = app.Bul("musteri", m[mus]);
-            var alet = app.Listele("olcu_aleti", new Kosul { ["musteri_id"] = m[mus], ["kayit_tipi"] = "alet" });
+            var musteri = app.Bul("musteri", m[mus]);
+            var aletler = app.Listele("olcu_aleti", new Kosul { ["musteri_id"] = m[mus], ["kayit_tipi"] = "alet" });
             // A random send time between 09:00 and 17:59.
             long hsaat = Sayi(9, 17), hdk = Sayi(0, 59);
             app.Kaydet("hatirlatma", new Kayit
             {
                 ["musteri_id"] = m[mus], ["gonderim_zamani"] = Zaman(gun, hsaat.ToString("00", Inv) + ":" + hdk.ToString("00", Inv)),
                 ["tur"] = tur, ["ileti_niteligi"] = nitelik, ["kanal"] = kanal, ["sonuc"] = sonuc, ["takip_tarihi"] = takipGun is null ? null : Tarih(takipGun.Value),
-                ["aletler"] = Tr.Kisalt(string.Join(", ", alet.Select(x => x.Metin("alet_no"))), 990), ["gonderen"] = ofis,
+                ["aletler"] = Tr.Kisalt(string.Join(", ", aletler.Select(x => x.Metin("alet_no"))), 990), ["gonderen"] = ofis,
                 ["mesaj_metni"] = nitelik == "bilgilendirme" && kanal == "whatsapp"
-                    ? Dv.WaMesaj(app, vad, alet)
+                    ? Dv.WaMesaj(app, musteri, aletler)
                     : nitelik == "ticari" ? "Periyodik muayene hazırlık teklifimiz iletildi; onayınızla randevu planlayalım." : null
             }, null, null, S);
         }
 
         // ---------- Tahsilatlar ----------
-        foreach (var (mus, isk, gun, tutar, odeme, alan) in new (string, long, int, decimal?, string, long)[]
+        foreach (var (mus, isEmri, gun, tutar, odeme, tahsilEden) in new (string, long, int, decimal?, string, long)[]
         {
             ("inegol", isI, -46, null, "havale_eft", tekn1),
-            ("altin", n, -50, null, "kredi_karti", tekn2),
-            ("kardelen", k, -4, 1000m, "havale_eft", ofis),       // kısmi ödeme
-            ("cekirge", r, -5, 1200m, "nakit", tekn2),
+            ("altin", isA, -50, null, "kredi_karti", tekn2),
+            ("kardelen", isK, -4, 1000m, "havale_eft", ofis),       // kısmi ödeme
+            ("cekirge", isC, -5, 1200m, "nakit", tekn2),
             ("gemlik", is1, -12, 4000m, "havale_eft", ofis),
             ("gemlik", is1, -2, 2000m, "cek", ofis),
         })
         {
             // The work order's grand total is used when no amount is given, so a null amount pays
             // the full sum.
-            decimal bedel = app.Db.DegerOndalik("SELECT `genel_toplam` FROM `is_emri` WHERE `id` = ?", isk);
-            app.Kaydet("tahsilat", new Kayit { ["musteri_id"] = m[mus], ["is_emri_id"] = isk, ["tarih"] = Tarih(gun), ["tutar"] = tutar ?? bedel,
-                ["odeme_turu"] = odeme, ["vade_tarihi"] = odeme == "cek" ? Tarih(40) : null, ["tahsil_eden"] = alan, ["aciklama"] = tutar is null ? "İş emri bedeli" : "Kısmi ödeme" }, null, null, S);
+            decimal bedel = app.Db.DegerOndalik("SELECT `genel_toplam` FROM `is_emri` WHERE `id` = ?", isEmri);
+            app.Kaydet("tahsilat", new Kayit { ["musteri_id"] = m[mus], ["is_emri_id"] = isEmri, ["tarih"] = Tarih(gun), ["tutar"] = tutar ?? bedel,
+                ["odeme_turu"] = odeme, ["vade_tarihi"] = odeme == "cek" ? Tarih(40) : null, ["tahsil_eden"] = tahsilEden, ["aciklama"] = tutar is null ? "İş emri bedeli" : "Kısmi ödeme" }, null, null, S);
         }
 
         #endregion
@@ -519,13 +519,13 @@ public static class DvDemo
             // to whole years. With a 24-month period and a due date of 2026-xx-xx, this gives 2026
             // - 2 = 2024. For date-based types the last inspection date is the due date moved back
             // by periyot_ay months.
-            var vade = t.Metin("vade_hesap") == "yil_bazli" ? new Kayit { ["son_damga_yili"] = (Cevir.Tam(son[..4]) - (long)Math.Ceiling((decimal)t.Tam("periyot_ay") / 12m)).ToString(Inv) }
+            var vade = t.Metin("vade_hesap") == "yil_bazli" ? new Kayit { ["son_damga_yili"] = (Cevir.Tam(son[..4]) - (long)Math.Ceiling(t.Tam("periyot_ay") / 12m)).ToString(Inv) }
                 : new Kayit { ["son_muayene_tarihi"] = Dv.AyEkle(son, -(int)t.Tam("periyot_ay")) };
             var ek = new Kayit { ["musteri_id"] = m[mus], ["alet_turu_id"] = tr[tur], ["mevcut_muhur_no"] = MuhurNoUret(), ["durum"] = "aktif", ["kayit_tipi"] = "alet" };
             // The caller's fields come first, so Birles lets them win over the computed due date
             // and the fixed ownership fields. The returned id is also stored under the key so that
             // work order, quote and application lines can refer to the instrument.
-            return a[anahtar] = app.Kaydet("olcu_aleti", Birles(v, vade, ek), default, null, S);
+            return a[anahtar] = app.Kaydet("olcu_aleti", Birles(v, vade, ek), null, null, S);
         }
 
         // The pump's bay name uses the last character of its key, so "np1" and "gp1" give "Ada 1"
@@ -579,7 +579,7 @@ public static class DvDemo
                 ["muhur_konumu"] = muhurNo is null ? null : konum.GetValueOrDefault(t?.Metin("kategori") ?? "", "Gösterge arkası"),
                 ["eski_muhur_no"] = al["mevcut_muhur_no"], ["eski_muhur_durumu"] = "saglam",
                 ["etalon1_id"] = Dv.EtalonOner(app, t, al, teknisyen), ["ortam_sicakligi"] = 21.5m, ["onay_durumu"] = "taslak"
-            }), default, olcum, S);
+            }), null, olcum, S);
         }
 
         // Builds a document line. Price, VAT rate and text fall back to the catalogue card when
@@ -609,7 +609,7 @@ public static class DvDemo
                 kalemler.Add(new Kayit { ["olcu_aleti_id"] = al.Id, ["servis_kaydi_id"] = son != 0 ? son : null, ["muayene_turu"] = son != 0 ? tur : "periyodik",
                     ["harc"] = app.Db.DegerOndalik("SELECT `muayene_harci` FROM `alet_turu` WHERE `id` = ?", al.Tam("alet_turu_id")), ["sonuc"] = "bekliyor" });
             }
-            return app.Kaydet("muayene_basvuru", alanlar, default, kalemler, S);
+            return app.Kaydet("muayene_basvuru", alanlar, null, kalemler, S);
         }
 
         // Marks every line of an application as inspected on one date. Instruments not found in

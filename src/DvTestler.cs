@@ -217,19 +217,19 @@ public static class DvTestler
         d.Test("Muayene başvurusu: çift başvuru engeli, uygun sonuç vadeyi yeniler, ret tamir iş emri açar", app =>
         {
             var (a1, tur, mid) = TartiAleti(app, "MB-TEST-1");
-            var e = TartiAleti(app, "MB-TEST-2", musteriId: mid).Item1;
+            var a2 = TartiAleti(app, "MB-TEST-2", musteriId: mid).alet;
             // This device is 20 months from due and has no ready service record, so adding it to
             // an application must be refused.
-            var gecerli = TartiAleti(app, "MB-TEST-3", vadeAy: 20, musteriId: mid).Item1;
+            var gecerli = TartiAleti(app, "MB-TEST-3", vadeAy: 20, musteriId: mid).alet;
             app.Dogrula(a1.Metin("muayene_durumu") == "yaklasan", "Vadesine 1 ay kalan alet \"yaklaşan\" olmalı");
-            var bid = app.Kaydet("muayene_basvuru", Ex(), null, new[] { Bir(a1), Bir(e) }, Sessiz);
+            var bid = app.Kaydet("muayene_basvuru", TestBasvurusu(), null, new[] { BasvuruKalemi(a1), BasvuruKalemi(a2) }, Sessiz);
             // Two devices at 120 each give a fee total of 240.
             app.Dogrula(Math.Abs(app.Bul("muayene_basvuru", bid).Ondalik("harc_toplam") - 240m) < 0.01m, "Harç toplamı kalemlerden hesaplanmalı");
 
-            var mesaj = HataBekle(app, () => app.Kaydet("muayene_basvuru", Ex(), null, new[] { Bir(a1) }, Sessiz),
+            var mesaj = HataBekle(app, () => app.Kaydet("muayene_basvuru", TestBasvurusu(), null, new[] { BasvuruKalemi(a1) }, Sessiz),
                 "Aynı alet iki açık başvuruda olamamalı");
             app.Dogrula(mesaj.Contains("açık başvuruda"), "Çift başvuru mesajı beklenirdi: " + mesaj);
-            HataBekle(app, () => app.Kaydet("muayene_basvuru", Ex(), null, new[] { Bir(gecerli) }, Sessiz),
+            HataBekle(app, () => app.Kaydet("muayene_basvuru", TestBasvurusu(), null, new[] { BasvuruKalemi(gecerli) }, Sessiz),
                 "Vadesi gelmemiş ve hazır servis kaydı olmayan alet başvuruya eklenmemeli");
 
             var bugun = Tr.Bugun();
@@ -265,10 +265,10 @@ public static class DvTestler
             app.Dogrula(yenilenen.Metin("onceki_vade") == a1.Metin("sonraki_muayene_tarihi")
                 && Cevir.Tam(yenilenen["son_damga_yili"]) == Saat.Simdi.Year, "Önceki vade ve damga yılı saklanmalı");
 
-            var arizali = app.Bul("olcu_aleti", e.Id);
+            var arizali = app.Bul("olcu_aleti", a2.Id);
             app.Dogrula(arizali.Metin("durum") == "arizali" && arizali.Metin("muayene_durumu") == "ret",
                 "Reddedilen alet arızalı ve \"ret\" olmalı, bulunan: " + arizali.Metin("durum") + " / " + arizali.Metin("muayene_durumu"));
-            var isEmri = app.Db.DegerTam("SELECT `ret_is_emri_id` FROM `basvuru_kalem` WHERE `muayene_basvuru_id` = ? AND `olcu_aleti_id` = ?", bid, e.Id);
+            var isEmri = app.Db.DegerTam("SELECT `ret_is_emri_id` FROM `basvuru_kalem` WHERE `muayene_basvuru_id` = ? AND `olcu_aleti_id` = ?", bid, a2.Id);
             app.Dogrula(isEmri > 0 && app.Bul("is_emri", isEmri).Metin("tur") == "ret_sonrasi_tamir",
                 "Ret için tamir iş emri taslağı açılmalı");
 
@@ -281,14 +281,14 @@ public static class DvTestler
             // Ret hakkı kullanmış müşteriye ve onayı olmayan gerçek kişiye ticari ileti gönderilemez; fiyat geçmeyen yasal hatırlatma gider.
             var ret = app.Kaydet("musteri", new Kayit { ["unvan"] = "Test Reddeden Esnaf", ["musteri_turu"] = "market", ["tacir_mi"] = 1, ["ticari_ileti_ret"] = 1 }, null, null, Sessiz);
             var kisi = app.Kaydet("musteri", new Kayit { ["unvan"] = "Test Gerçek Kişi", ["musteri_turu"] = "taksi", ["tacir_mi"] = 0, ["ticari_ileti_onay"] = 0 }, null, null, Sessiz);
-            long hatirlatma(long mid, string nitelik, string kanal) => app.Kaydet("hatirlatma", new Kayit
+            long Hatirlatma(long mid, string nitelik, string kanal) => app.Kaydet("hatirlatma", new Kayit
             {
                 ["musteri_id"] = mid, ["tur"] = "vade_30", ["ileti_niteligi"] = nitelik, ["kanal"] = kanal,
                 ["sonuc"] = "gonderildi",
             }, null, null, Sessiz);
-            HataBekle(app, () => hatirlatma(ret, "ticari", "sms"), "Ret hakkını kullanan müşteriye ticari SMS gönderilmemeli");
-            HataBekle(app, () => hatirlatma(kisi, "ticari", "whatsapp"), "Onayı olmayan gerçek kişiye ticari ileti gönderilmemeli");
-            app.Dogrula(hatirlatma(ret, "bilgilendirme", "sms") > 0 && hatirlatma(kisi, "bilgilendirme", "whatsapp") > 0,
+            HataBekle(app, () => Hatirlatma(ret, "ticari", "sms"), "Ret hakkını kullanan müşteriye ticari SMS gönderilmemeli");
+            HataBekle(app, () => Hatirlatma(kisi, "ticari", "whatsapp"), "Onayı olmayan gerçek kişiye ticari ileti gönderilmemeli");
+            app.Dogrula(Hatirlatma(ret, "bilgilendirme", "sms") > 0 && Hatirlatma(kisi, "bilgilendirme", "whatsapp") > 0,
                 "Fiyatsız yasal hatırlatma gönderilebilmeli");
 
             // Ofis kullanıcısı iskonto sınırını aşamaz, harç kalemi KDV'siz girer; kabul edilen teklif iş emrine dönüşür.
@@ -361,8 +361,8 @@ public static class DvTestler
                 && grup.Aletler.Count == 2 && Math.Abs(grup.Ciro - 2 * Dv.AletCiro(app, tur)) < 0.01m,
                 "Radar müşterinin iki aletini ve beklenen ciroyu göstermeli");
 
-            var (teklifler, hatali) = Dv.TopluTeklif(app, gruplar[mid].Aletler, "vade_radari", null);
-            app.Dogrula(teklifler.Count == 1 && hatali == 0, "Müşteri başına tek teklif oluşmalı");
+            var (teklifler, atlanan) = Dv.TopluTeklif(app, gruplar[mid].Aletler, "vade_radari", null);
+            app.Dogrula(teklifler.Count == 1 && atlanan == 0, "Müşteri başına tek teklif oluşmalı");
             var kalemler = app.Kalemler("teklif", teklifler[0]);
             var harclar = kalemler.Where(k => k.Ondalik("kdv_orani") == 0m).ToList();
             // There is one service line per device (2) plus a single VAT-free fee line for the
@@ -372,8 +372,8 @@ public static class DvTestler
 
             // Repeating the bulk quote on the same devices must create nothing. Both devices are
             // reported as conflicting because they already sit in an open quote.
-            var (ikinci, cakismali) = Dv.TopluTeklif(app, gruplar[mid].Aletler, "vade_radari", null);
-            app.Dogrula(ikinci.Count == 0 && cakismali == 2, "Açık teklifteki aletler ikinci kez teklife girmemeli");
+            var (ikinci, ikinciAtlanan) = Dv.TopluTeklif(app, gruplar[mid].Aletler, "vade_radari", null);
+            app.Dogrula(ikinci.Count == 0 && ikinciAtlanan == 2, "Açık teklifteki aletler ikinci kez teklife girmemeli");
 
             var huni = Dv.Donusum(app, Tr.TarihEkle(Tr.Bugun(), -180, "day"), Tr.Bugun());
             app.Dogrula(huni.Gelen > 0 && huni.Uygun > 0 && huni.Uygun <= huni.Gelen,
@@ -433,8 +433,8 @@ public static class DvTestler
         "SELECT `id` FROM `muhur` WHERE `durum` = 'zimmette' AND `zimmetli` = ? ORDER BY `muhur_no` DESC LIMIT 1", uid);
     /// <summary>
     /// Keys from the left record win and the right record only fills in what is missing. Callers
-    /// put the overriding values first, as at 163 where an expired etalon replaces the one in
-    /// temel.
+    /// put the overriding values first, as in the lock test where an expired etalon replaces the
+    /// one in temel.
     /// </summary>
     static Kayit Birles(Kayit sol, Kayit sag)
     {
@@ -444,13 +444,13 @@ public static class DvTestler
         return sonuc;
     }
 
-    internal static Kayit Bir(Kayit a) => new()
+    internal static Kayit BasvuruKalemi(Kayit a) => new()
     {
         ["olcu_aleti_id"] = a.Id, ["muayene_turu"] = "periyodik", ["harc"] = 120,
         ["sonuc"] = "bekliyor",
     };
 
-    internal static Kayit Ex() => new()
+    internal static Kayit TestBasvurusu() => new()
     {
         ["muayene_kurumu"] = "il_mudurlugu", ["kurum_adi"] = "Test İl Müdürlüğü",
         ["il"] = "Bursa", ["ilce"] = "Osmangazi", ["durum"] = "basvuruldu",
