@@ -242,9 +242,9 @@ public sealed class DamgaVaktiSektoru : ArayuzSektoru
         d.Rapor("muhur-defteri", DvRaporlar.MuhurDefteri);
         d.Rapor("ret-analizi", DvRaporlar.RetAnalizi);
         d.BelgeKosulu("basvuru-dilekcesi", (k, app) => k.Metin("durum") != "iptal");
-        ArayuzUzantilari.BelgeYaz(d, "ayar-raporu", DvBelgeler.AyarRaporu);
-        ArayuzUzantilari.BelgeYaz(d, "basvuru-dilekcesi", DvBelgeler.BasvuruDilekcesi);
-        ArayuzUzantilari.BelgeYaz(d, "makbuz", DvBelgeler.Makbuz);
+        d.BelgeYaz("ayar-raporu", DvBelgeler.AyarRaporu);
+        d.BelgeYaz("basvuru-dilekcesi", DvBelgeler.BasvuruDilekcesi);
+        d.BelgeYaz("makbuz", DvBelgeler.Makbuz);
         d.Sayfa("vade-radari", VadeRadariSayfasi.Ciz);
         d.Sayfa("saha-formu", SahaFormuSayfasi.Ciz);
         d.Sayfa("basvuru-masasi", BasvuruMasasiSayfasi.Ciz);

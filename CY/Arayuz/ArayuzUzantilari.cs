@@ -6,5 +6,5 @@ namespace CY.Arayuz;
 public static class ArayuzUzantilari
 {
     /// <summary>Registers a printed document; the schema says which table's records it prints.</summary>
-    public static void BelgeYaz(Davranis d, string ad, Action<BelgeYazici, Kayit, Uygulama> yaz) => d.Belgeler[ad] = yaz;
+    public static void BelgeYaz(this Davranis d, string ad, Action<BelgeYazici, Kayit, Uygulama> yaz) => d.Belgeler[ad] = yaz;
 }
