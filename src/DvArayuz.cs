@@ -66,16 +66,16 @@ public static class DvArayuz
         UIElement ticari = !Bos(k["ticari_ileti_ret"]) ? Ui.Rozet("Ticari ileti: ret", "kirmizi", true)
             : (!Bos(k["tacir_mi"]) || !Bos(k["ticari_ileti_onay"]) ? Ui.Rozet("Ticari ileti gönderilebilir", "yesil", true)
                 : Ui.Rozet("Ticari ileti onayı yok", "sari", true));
-        var altRow = Ui.Yatay(8, ticari);
+        var altSatir = Ui.Yatay(8, ticari);
         if (app.Kimlik.RolIzinli(new[] { "ofis", "teknik_sorumlu" }))
         {
             // The id is copied into a local so the click handler carries just the number.
             long mid = k.Id;
-            altRow.Children.Add(Ui.Buton("Vade radarında aç", "ikincil", "hedef",
+            altSatir.Children.Add(Ui.Buton("Vade radarında aç", "ikincil", "hedef",
                 () => Gezgin.Sayfa("vade-radari", new { v = "musteri", id = mid })));
         }
         return Ui.Bolum("Özet", Ui.Dikey(10,
-            Ui.Izgara(istatler, 2), altRow));
+            Ui.Izgara(istatler, 2), altSatir));
     }
 
     /// <summary>Alet kartının özet bölümü (pompa: tabanca tablosu dahil).</summary>
@@ -131,9 +131,9 @@ public static class DvArayuz
         // days turns it into an error.
         if (k["kalan_is_gunu"] != null)
         {
-            long kib = k.Tam("kalan_is_gunu");
+            long kalan = k.Tam("kalan_is_gunu");
             kart.Children.Add(Ui.Uyari("Garanti kapsamı: azami teslim " + Tr.TarihBicim(k["azami_bitis"])
-                + " — kalan " + kib.ToString(Inv) + " iş günü.", kib <= 3 ? "hata" : "bilgi"));
+                + " — kalan " + kalan.ToString(Inv) + " iş günü.", kalan <= 3 ? "hata" : "bilgi"));
         }
         var servisler = app.Listele("servis_kaydi", new Kosul { ["is_emri_id"] = k.Id }, "islem_tarihi ASC");
         int uygun = servisler.Count(s => s.Metin("genel_sonuc") == "uygun");
