@@ -181,7 +181,7 @@ public static class MuhurZimmetSayfasi
             b.Parametreler.Clear(); b.Yenile();
         });
         dugme.HorizontalAlignment = HorizontalAlignment.Left;
-        return Kart(Dikey(12, Form([(onek, 6), (tur, 6), (bas, 6), (bit, 6), (parti, 12)]), dugme,
+        return Kart(Dikey(12, Form([(onek, AlanGenisligi.Yarim), (tur, AlanGenisligi.Yarim), (bas, AlanGenisligi.Yarim), (bit, AlanGenisligi.Yarim), (parti, AlanGenisligi.Tam)]), dugme,
             Ipucu("Aralıktaki her numara ayrı mühür olarak açılır; numara uzunluğu girdiğiniz başlangıç / bitiş hanesi kadar sıfırla doldurulur. Kayıtlı numaralar atlanıp listelenir. Tek seferde en fazla 1000 mühür.")), "Toplu mühür girişi");
     }
 
@@ -214,7 +214,7 @@ public static class MuhurZimmetSayfasi
             b.Yenile();
         });
         dugme.HorizontalAlignment = HorizontalAlignment.Left;
-        return Kart(Dikey(12, Form([(islem, 6), (kisi, 6), (onek, 12), (bas, 6), (bit, 6)]), dugme,
+        return Kart(Dikey(12, Form([(islem, AlanGenisligi.Yarim), (kisi, AlanGenisligi.Yarim), (onek, AlanGenisligi.Tam), (bas, AlanGenisligi.Yarim), (bit, AlanGenisligi.Yarim)]), dugme,
             Ipucu("Zimmet yalnızca depodaki, iade ve devir yalnızca zimmetteki mühürlere uygulanır; kullanılmış, fire ya da iptal mühürler atlanır. İşlemden sonra sayfanın üstündeki düğmeyle tutanak yazdırılır.")), "Zimmet, iade ve devir");
     }
 }

@@ -19,16 +19,16 @@ internal static class AyarEkranlari
         bool yetkili = app.Kimlik.RolIzinli("teknik_sorumlu");
         var okuyucular = new List<(string Anahtar, Alan? Alan, Func<string> Oku)>();
 
-        var firma = new List<(UIElement, int)>();
+        var firmaAlanlari = new List<(UIElement, AlanGenisligi)>();
         foreach (var (anahtar, etiket) in FirmaAyarlari)
         {
             var m = Ui.Metin(anahtar == "firma_adi" ? sektor.FirmaEtiketi + " " + etiket : etiket, app.Ayar(anahtar));
             m.IsEnabled = yetkili;
-            firma.Add((m, anahtar is "firma_adi" or "firma_adres" ? 12 : 6));
+            firmaAlanlari.Add((m, anahtar is "firma_adi" or "firma_adres" ? AlanGenisligi.Tam : AlanGenisligi.Yarim));
             okuyucular.Add((anahtar, null, () => (m.Deger ?? "").Trim()));
         }
 
-        var sektorAlanlari = new List<(UIElement, int)>();
+        var sektorAlanlari = new List<(UIElement, AlanGenisligi)>();
         foreach (var a in app.Sema.Ayarlar)
         {
             var deger = app.Ayar("sektor_" + a.Ad) ?? "";
@@ -58,7 +58,7 @@ internal static class AyarEkranlari
                 (oge, oku) = (m, () => (m.Deger ?? "").Trim());
             }
             oge.IsEnabled = yetkili;
-            sektorAlanlari.Add((oge, a.Tur is "uzun_metin" ? 12 : 6));
+            sektorAlanlari.Add((oge, a.Tur is "uzun_metin" ? AlanGenisligi.Tam : AlanGenisligi.Yarim));
             okuyucular.Add(("sektor_" + a.Ad, a, oku));
         }
 
@@ -91,7 +91,7 @@ internal static class AyarEkranlari
             }
         }
 
-        var govde = Ui.Dikey(16, Ui.Kart(Ui.Form(firma), sektor.FirmaEtiketi + " bilgileri"));
+        var govde = Ui.Dikey(16, Ui.Kart(Ui.Form(firmaAlanlari), sektor.FirmaEtiketi + " bilgileri"));
         if (sektorAlanlari.Count > 0) govde.Children.Add(Ui.Kart(Ui.Form(sektorAlanlari), "Sektör ayarları"));
         if (yetkili)
         {
@@ -145,7 +145,7 @@ internal static class AyarEkranlari
             }
         });
         ekle.HorizontalAlignment = HorizontalAlignment.Left;
-        var yeni = Ui.Dikey(12, Ui.Form([(ad, 6), (eposta, 6), (telefon, 6), (rol, 6), (sifreAlani, 6)]), ekle);
+        var yeni = Ui.Dikey(12, Ui.Form([(ad, AlanGenisligi.Yarim), (eposta, AlanGenisligi.Yarim), (telefon, AlanGenisligi.Yarim), (rol, AlanGenisligi.Yarim), (sifreAlani, AlanGenisligi.Yarim)]), ekle);
         return Ui.Dikey(16, Ui.Kart(Ui.Dikey(8, Ui.Ipucu("Düzenlemek için bir kullanıcıya tıklayın."), tablo), "Kullanıcılar"), duzenleme, Ui.Kart(yeni, "Yeni kullanıcı"));
     }
 
@@ -175,7 +175,7 @@ internal static class AyarEkranlari
             }
         });
         kaydet.HorizontalAlignment = HorizontalAlignment.Left;
-        var govde = Ui.Dikey(12, Ui.Form([(rol, 6), (sifreAlani, 6)]), aktif, kaydet);
+        var govde = Ui.Dikey(12, Ui.Form([(rol, AlanGenisligi.Yarim), (sifreAlani, AlanGenisligi.Yarim)]), aktif, kaydet);
         if (kendisi) govde.Children.Insert(0, Ui.Ipucu("Kendi rolünüzü ve aktifliğinizi değiştiremezsiniz; şifrenizi değiştirebilirsiniz."));
         return Ui.Kart(govde, k.Metin("ad") + " — " + k.Metin("eposta"));
     }

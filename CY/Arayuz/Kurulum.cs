@@ -59,7 +59,7 @@ internal static class Kurulum
         baslat.HorizontalAlignment = HorizontalAlignment.Left;
         var form = Ui.Dikey(14,
             Ui.Dikey(4, Ui.Yazi("Hoş geldiniz", boyut: 22, kalin: true), Ui.Ipucu("İşletmenizi ve yönetici hesabınızı oluşturun.")),
-            Ui.Form([(firma, 12), (ad, 12), (eposta, 12), (sifreAlani, 6), (tekrarAlani, 6)]),
+            Ui.Form([(firma, AlanGenisligi.Tam), (ad, AlanGenisligi.Tam), (eposta, AlanGenisligi.Tam), (sifreAlani, AlanGenisligi.Yarim), (tekrarAlani, AlanGenisligi.Yarim)]),
             demo, hata, baslat);
 
         var karsilama = Ui.Dikey(12, AcikYazi(m.Ad, 28, true), AcikYazi(sektor.SektorSatiri, 13, false));
