@@ -15,9 +15,9 @@ public static class BelgeServisi
         string Ayar(string anahtar) => BelgeBicim.Kacis(Cevir.Metin(app.Ayar(anahtar, "")).Trim());
         static string Etiketli(string etiket, string deger) => deger.Length > 0 ? etiket + deger : "";
         string[] iletisim = [Etiketli("Tel: ", Ayar("firma_telefon")), Etiketli("E-posta: ", Ayar("firma_eposta"))];
-        string[] firma = [Ayar("firma_adres"), string.Join(" · ", iletisim.Where(s => s.Length > 0)), Etiketli("Vergi dairesi: ", Ayar("firma_vergi_dairesi"))];
+        string[] firmaSatirlari = [Ayar("firma_adres"), string.Join(" · ", iletisim.Where(s => s.Length > 0)), Etiketli("Vergi dairesi: ", Ayar("firma_vergi_dairesi"))];
         List<string> bilgiler = ["Tarih: " + Tr.TarihBicim(tarih)];
-        return new BelgeYazici(Ayar("firma_adi"), [.. firma.Where(s => s.Length > 0)], BelgeBicim.Kacis(baslik),
+        return new BelgeYazici(Ayar("firma_adi"), [.. firmaSatirlari.Where(s => s.Length > 0)], BelgeBicim.Kacis(baslik),
             altBaslik is null ? null : BelgeBicim.Kacis(altBaslik), bilgiler);
     }
 

@@ -16,7 +16,7 @@ public static partial class KayitEkranlari
         if (app.Sema.Varlik(tablo) is not { } v) return Ui.Uyari("Bilinmeyen tablo: " + tablo, "hata");
         var kolonlar = v.Alanlar.Where(a => a.Liste).ToList();
         if (kolonlar.Count == 0) kolonlar = v.Kolonlar.Take(6).ToList();
-        var sutunlar = kolonlar.Select(a => new TabloSutunu(a.Etiket, SayiMi(a))).ToList();
+        var sutunlar = kolonlar.Select(a => new TabloSutunu(a.Etiket, SagaYasliMi(a))).ToList();
         // Only non-empty filters on stored columns apply (and are shown).
         var filtreler = (filtre ?? new Dictionary<string, string>())
             .Where(f => f.Value.Length > 0 && (f.Key == "id" || v.Alan(f.Key) is { Sanal: false }))
@@ -81,7 +81,7 @@ public static partial class KayitEkranlari
             filtreYeri.Child = filtreler.Count == 0 ? null : Ui.Yatay(8,
             [
                 Ui.Yazi("Filtre:", muted: true),
-                .. filtreler.Select(f => (UIElement)Ui.Rozet((v.Alan(f.Key)?.Etiket ?? f.Key) + ": " + app.Goster(tablo, f.Key, f.Value), "mavi", true)),
+                .. filtreler.Select(f => Ui.Rozet((v.Alan(f.Key)?.Etiket ?? f.Key) + ": " + app.Goster(tablo, f.Key, f.Value), "mavi", true)),
                 Ui.Buton("Filtreyi temizle", "hayalet", null, () => { filtreler.Clear(); Yukle(); }),
             ]);
             Ciz();
@@ -153,7 +153,7 @@ public static partial class KayitEkranlari
         }
 
         // Stored and virtual fields with a value, in two columns.
-        var alanlar = v.Alanlar.Where(a => DegerVar(a, k[a.Ad])).Select(a => (a.Etiket, (object?)DegerOgesi(app, tablo, a, k[a.Ad]))).ToArray();
+        var alanlar = v.Alanlar.Where(a => DegerVar(a, k[a.Ad])).Select(a => (a.Etiket, DegerOgesi(app, tablo, a, k[a.Ad]))).ToArray();
         int yarim = (alanlar.Length + 1) / 2;
         var govde = Ui.Dikey(16,
             Ui.Dikey(2, Ui.Yazi(app.GorunumAdi(tablo, id), boyut: 20, kalin: true), Ui.Yazi(v.Tekil, muted: true)),
@@ -174,7 +174,7 @@ public static partial class KayitEkranlari
             var kolonlar = kv.Kolonlar.Where(a => a.Ad != kt.Baglanti).ToList();
             var satirlar = app.Kalemler(tablo, id)
                 .Select(s => kolonlar.Select(a => DegerVar(a, s[a.Ad]) ? DegerOgesi(app, kv.Ad, a, s[a.Ad]) : null).ToArray());
-            var t = Ui.Tablo(kolonlar.Select(a => new TabloSutunu(a.Etiket, SayiMi(a))).ToList(), satirlar, emptyText: "Kalem yok.");
+            var t = Ui.Tablo(kolonlar.Select(a => new TabloSutunu(a.Etiket, SagaYasliMi(a))).ToList(), satirlar, emptyText: "Kalem yok.");
             govde.Children.Add(Ui.Kart(kolonlar.Count > 6 ? Ui.GenisTablo(t, kolonlar.Count * 110) : t, kv.Baslik));
         }
         return govde;
@@ -241,7 +241,7 @@ public static partial class KayitEkranlari
         oge.Unloaded += (_, _) => KayitIslemleri.Degisti -= isleyici;
     }
 
-    private static bool SayiMi(Alan a) => a.Tur is "tam" or "ondalik" or "para";
+    private static bool SagaYasliMi(Alan a) => a.Tur is "tam" or "ondalik" or "para";
 
     /// <summary>A value worth showing: not null or blank; a reference also not 0.</summary>
     private static bool DegerVar(Alan a, object? deger) => !Cevir.NullVeyaBos(deger) && !(a.Tur == "referans" && Cevir.Bos(deger));

@@ -36,7 +36,7 @@ public static partial class KayitEkranlari
         bool yeni = id is not > 0;
         var eski = yeni ? null : app.Bul(tablo, id!.Value);
         if (!yeni && eski is null) return Ui.Uyari(v.Tekil + " bulunamadı.", "hata");
-        var on = onDegerler ?? new Dictionary<string, string>();
+        var onDeger = onDegerler ?? new Dictionary<string, string>();
 
         // Read-only fields are shown on edit and left out on new; virtual fields are not in the form.
         var duzenleyiciler = new List<Duzenleyici>();
@@ -49,9 +49,9 @@ public static partial class KayitEkranlari
                 continue;
             }
             // A prefilled "<name>_q" starts the picker of field "<name>_id" (or "<name>") with that search.
-            string? arama = a.Tur == "referans" && !on.ContainsKey(a.Ad)
-                && (on.TryGetValue((a.Ad.EndsWith("_id", StringComparison.Ordinal) ? a.Ad[..^3] : a.Ad) + "_q", out var q)) ? q : null;
-            object? deger = on.TryGetValue(a.Ad, out var o) ? o : eski is not null ? eski[a.Ad] : a.VarsayilanDeger();
+            string? arama = a.Tur == "referans" && !onDeger.ContainsKey(a.Ad)
+                && (onDeger.TryGetValue((a.Ad.EndsWith("_id", StringComparison.Ordinal) ? a.Ad[..^3] : a.Ad) + "_q", out var q)) ? q : null;
+            object? deger = onDeger.TryGetValue(a.Ad, out var o) ? o : eski is not null ? eski[a.Ad] : a.VarsayilanDeger();
             var d = DuzenleyiciKur(app, a, deger, arama, a.Etiket + (a.Zorunlu ? " *" : ""));
             duzenleyiciler.Add(d);
             alanlar.Add((Ui.Dikey(4, d.Oge, d.HataYazisi), a.Tur is "uzun_metin" or "coklu_secim" ? AlanGenisligi.Tam : AlanGenisligi.Yarim));

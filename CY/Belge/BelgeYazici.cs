@@ -154,23 +154,23 @@ public sealed class BelgeYazici
         var sag = (sağaYaslı ?? []).Where(i => i >= 0 && i < n).ToHashSet();
         // Auto layout: a column needs its longest word (a right-aligned cell: its whole line) and
         // would like its longest line; the room between the two is shared out.
-        var az = new double[n];
-        var en = new double[n];
+        var gereken = new double[n];
+        var istenen = new double[n];
         for (var i = 0; i < n; i++)
         {
-            az[i] = Kelime(basliklar[i], boyut, true);
-            en[i] = az[i];
+            gereken[i] = Kelime(basliklar[i], boyut, true);
+            istenen[i] = gereken[i];
             foreach (var s in satirlar.Where(s => i < s.Count))
             {
-                az[i] = Math.Max(az[i], sag.Contains(i) ? Genislik(s[i], boyut) : Kelime(s[i], boyut, false));
-                en[i] = Math.Max(en[i], Math.Min(Genislik(s[i], boyut), genislik * 0.4));
+                gereken[i] = Math.Max(gereken[i], sag.Contains(i) ? Genislik(s[i], boyut) : Kelime(s[i], boyut, false));
+                istenen[i] = Math.Max(istenen[i], Math.Min(Genislik(s[i], boyut), genislik * 0.4));
             }
-            en[i] = Math.Max(en[i], az[i]);
+            istenen[i] = Math.Max(istenen[i], gereken[i]);
         }
-        double toplamAz = az.Sum() + n * ek, toplamEn = en.Sum() + n * ek;
-        var sutunlar = toplamEn <= genislik ? en.Select(e => (e + ek) * genislik / toplamEn)
-            : toplamAz >= genislik ? az.Select(a => (a + ek) * genislik / toplamAz)
-            : az.Select((a, i) => a + ek + (en[i] - a) * (genislik - toplamAz) / (toplamEn - toplamAz));
+        double toplamGereken = gereken.Sum() + n * ek, toplamIstenen = istenen.Sum() + n * ek;
+        var sutunlar = toplamIstenen <= genislik ? istenen.Select(e => (e + ek) * genislik / toplamIstenen)
+            : toplamGereken >= genislik ? gereken.Select(a => (a + ek) * genislik / toplamGereken)
+            : gereken.Select((a, i) => a + ek + (istenen[i] - a) * (genislik - toplamGereken) / (toplamIstenen - toplamGereken));
         var t = YeniTablo(ic, sutunlar.ToArray());
         foreach (var i in sag) t.Columns[i].Format.Alignment = ParagraphAlignment.Right;
         // A section heading just before the table becomes its first row, so it never stays
@@ -209,10 +209,10 @@ public sealed class BelgeYazici
     {
         if (satirlar.Count == 0) return;
         // Each column as wide as its widest text, the block at least half the width.
-        var ad = satirlar.Max(s => Genislik(s.Ad, 10)) + 10;
-        var deger = satirlar.Max(s => Genislik("**" + s.Deger, 10)) + 10;
-        var blok = Math.Clamp(ad + deger, genislik * 0.5, genislik);
-        var t = YeniTablo(4, blok * ad / (ad + deger), blok * deger / (ad + deger));
+        var adGenisligi = satirlar.Max(s => Genislik(s.Ad, 10)) + 10;
+        var degerGenisligi = satirlar.Max(s => Genislik("**" + s.Deger, 10)) + 10;
+        var blok = Math.Clamp(adGenisligi + degerGenisligi, genislik * 0.5, genislik);
+        var t = YeniTablo(4, blok * adGenisligi / (adGenisligi + degerGenisligi), blok * degerGenisligi / (adGenisligi + degerGenisligi));
         t.Rows.LeftIndent = Unit.FromPoint(genislik - blok);
         t.Columns[1].Format.Alignment = ParagraphAlignment.Right;
         for (var i = 0; i < satirlar.Count; i++)

@@ -31,9 +31,9 @@ public static class Demo
         int toplam = 0;
         for (int i = 0; i < 9; i++)
         {
-            int tmp = (d[i] + 9 - i) % 10;
-            int v = tmp * (1 << (9 - i)) % 9;
-            if (tmp != 0 && v == 0) v = 9;
+            int kaydirilmis = (d[i] + 9 - i) % 10;
+            int v = kaydirilmis * (1 << (9 - i)) % 9;
+            if (kaydirilmis != 0 && v == 0) v = 9;
             toplam += v;
         }
         return string.Concat(d) + ((10 - toplam % 10) % 10).ToString(CultureInfo.InvariantCulture);

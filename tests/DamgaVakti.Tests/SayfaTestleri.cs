@@ -116,16 +116,16 @@ public sealed class SayfaTestleri(ProgramFixture f)
     [Fact]
     public void Servis_kaydi_ac_test_noktalariyla_acar_is_emrini_sahaya_alir_teknisyeni_musterisiyle_sinirlar() => f.GeriAlarak(app =>
     {
-        long ks1 = Alet(app, "BS15-41077");
-        var isEmri = app.Db.Satir("SELECT * FROM `is_emri` WHERE `musteri_id` = ? AND `durum` = 'planlandi'", app.Bul("olcu_aleti", ks1)!.Tam("musteri_id"))!;
+        long aletId = Alet(app, "BS15-41077");
+        var isEmri = app.Db.Satir("SELECT * FROM `is_emri` WHERE `musteri_id` = ? AND `durum` = 'planlandi'", app.Bul("olcu_aleti", aletId)!.Tam("musteri_id"))!;
         long teknisyen = isEmri.Tam("atanan");
 
-        long? sid = SahaFormuSayfasi.ServisKaydiAc(app, ks1, isEmri.Id, "ilk", teknisyen, false, false, null);
+        long? sid = SahaFormuSayfasi.ServisKaydiAc(app, aletId, isEmri.Id, "ilk", teknisyen, false, false, null);
 
         var servis = app.Bul("servis_kaydi", sid!.Value)!;
         Assert.Equal("ilk", servis["mpe_carpani"]);
         Assert.Equal(isEmri.Id, servis["is_emri_id"]);
-        Assert.Equal(Dv.TestNoktalari(app, app.Bul("olcu_aleti", ks1)!, app.Bul("alet_turu", app.Bul("olcu_aleti", ks1)!.Tam("alet_turu_id")), "ilk").Count,
+        Assert.Equal(Dv.TestNoktalari(app, app.Bul("olcu_aleti", aletId)!, app.Bul("alet_turu", app.Bul("olcu_aleti", aletId)!.Tam("alet_turu_id")), "ilk").Count,
             app.Kalemler("servis_kaydi", sid.Value).Count);
         Assert.Equal("sahada", app.Bul("is_emri", isEmri.Id)!["durum"]);
 
